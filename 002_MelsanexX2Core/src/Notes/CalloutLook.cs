@@ -1,0 +1,32 @@
+using System.Text.RegularExpressions;
+
+namespace Melsanex.X2.Core.Notes;
+
+/// <summary>标注框外观</summary>
+public sealed partial record CalloutLook(string Icon = "💡", string Color = "blue", bool Start = false)
+{
+    [GeneratedRegex("data-i\\s*=\\s*\"([^\"]*)\"", RegexOptions.Compiled)] private static partial Regex Icon_();
+
+    private static readonly Regex IconAttr = Icon_();
+
+    [GeneratedRegex("data-c\\s*=\\s*\"([^\"]*)\"", RegexOptions.Compiled)] private static partial Regex Color_();
+
+    private static readonly Regex ColorAttr = Color_();
+
+    /// <summary>是否与另一段属于同一个框（颜色与图标一致）</summary>
+    public bool SameBox(CalloutLook other) => Icon == other.Icon && Color == other.Color;
+
+    /// <summary>从 data-i / data-c / data-n 属性里恢复（历史数据用默认）</summary>
+    public static CalloutLook Parse(string attrs)
+    {
+        string? icon = IconAttr.Match(attrs) is { Success: true } im ? NoteHtml.Decode(im.Groups[1].Value) : null;
+        // Caps the icon at 16 UTF-16 code units; this can split a surrogate pair in a long emoji
+        // sequence.
+        if (icon is not null && icon.Length > 16) icon = icon[..16];
+        // Unknown colour keys fall back to blue rather than being kept.
+        var color = ColorAttr.Match(attrs) is { Success: true } cm && CalloutColors.Keys.Contains(cm.Groups[1].Value) ? cm.Groups[1].Value : "blue";
+        // A blank or whitespace-only icon falls back to the default; Start is set only by the
+        // exact text data-n="1".
+        return new(string.IsNullOrWhiteSpace(icon) ? "💡" : icon, color, attrs.Contains("data-n=\"1\""));
+    }
+}

@@ -1,0 +1,12 @@
+namespace Melsanex.X2.Core.Notes;
+
+/// <summary>文字的行内格式</summary>
+public sealed record Fmt(
+  InlineStyle? Inline = default,
+  long? NoteId = default,
+  int? Color = default,
+  int? Mark = default,
+  int? Size = default,
+  int? SecretColor = default,
+  bool Quick = default,
+  bool Partial = default);

@@ -1,0 +1,33 @@
+using System.Globalization;
+using System.Text.RegularExpressions;
+
+namespace Melsanex.X2.Core.Notes;
+
+/// <summary>图片配图设置</summary>
+public sealed partial record ImageLayout(float Width = 1f, float X = .5f, float Rotation = 0f)
+{
+    [GeneratedRegex("data-([wxr])\\s*=\\s*\"([^\"]*)\"", RegexOptions.Compiled)] private static partial Regex Attr();
+
+    private static readonly Regex Attr_ = Attr();
+
+    /// <summary>从 data-w / data-x / data-r 属性中恢复</summary>
+    public static ImageLayout Parse(string attrs)
+    {
+        var l = new ImageLayout(1f, .5f, 0f);
+        foreach (Match m in Attr_.Matches(attrs))
+        {
+            // Values that fail invariant-culture parsing are skipped, so a bad attribute keeps the
+            // default or any earlier value for that key.
+            if (!float.TryParse(m.Groups[2].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var v)) continue;
+            // Group 1 is only w, x or r, so the default arm handles rotation; a later duplicate
+            // attribute overrides an earlier one.
+            l = m.Groups[1].Value switch
+            {
+                "w" => l with { Width = Math.Clamp(v, .1f, 1f) },
+                "x" => l with { X = Math.Clamp(v, 0f, 1f) },
+                _ => l with { Rotation = ((v % 360f) + 360f) % 360f },
+            };
+        }
+        return l;
+    }
+}

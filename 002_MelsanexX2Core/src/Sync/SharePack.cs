@@ -1,0 +1,187 @@
+using System.IO.Compression;
+using System.Text.Json.Nodes;
+using Melsanex.X2.Core.Backup;
+using Melsanex.X2.Core.Notes;
+using Melsanex.X2.Core.Vault;
+
+namespace Melsanex.X2.Core.Sync;
+
+/// <summary>share 파일(.x2share) — 책/노트 "건네주기" 봉투. x2-backup.json + media/ 를 담은 zip.</summary>
+public static class SharePack
+{
+    public const string Extension = ".x2share";
+
+    public sealed record Info(string Kind, string Name);   // Kind: book|note  /  Name: 받는 쪽에 보여줄 이름
+
+    /// <summary>백업 JSON에서 share 를 뽑는다. share 없으면(전체 백업) null.</summary>
+    public static Info? Read(JsonObject backupJson)
+    {
+        // A share is recognised only by a "share" object whose kind is exactly "book" or "note".
+        // Write stores null there for "all", so such a file reads back as a full backup.
+        if (backupJson["share"] is JsonObject share
+            && share["kind"] is JsonValue kind && kind.TryGetValue(out string? kindStr)
+            && (kindStr == "book" || kindStr == "note"))
+        {
+            // A missing or non-string name becomes an empty string rather than failing the read.
+            return new Info(kindStr, share["name"] is JsonValue nameVal && nameVal.TryGetValue(out string? n) ? n : "");
+        }
+        return null; // JSON null 값(share 없음) 또는 잘못된 kind → 전체 백업으로 간주
+    }
+
+    public static bool IsShare(string file)
+    {
+        try
+        {
+            // Any failure here, such as a missing file, a file that isn't a zip or bad JSON, lands
+            // in the catch and counts as "not a share".
+            using var fs = File.OpenRead(file);
+            using var zip = new ZipArchive(fs, ZipArchiveMode.Read);
+            var e = zip.GetEntry("x2-backup.json");
+            if (e == null) return false;
+            using var s = e.Open();
+            return JsonNode.Parse(s) is JsonObject o && Read(o) != null;
+        }
+        catch { return false; }
+    }
+
+    /// <summary>
+    /// 콘텐츠 묶음(책/노트)만 zip 으로 쌓는다. kind=book 이면 책 서브트리, kind=all 이면 최상위 책 전부, kind=note 면 단건.
+    /// 노트가 참조하는 리본도 같이 넣는다.
+    /// <paramref name="openFile"/> = 미디어 파일 이름 → 바이트.
+    /// </summary>
+    public static int Write(
+        VaultIndex index, string kind, long id,
+        Func<string, byte[]?> openFile, Stream output)
+    {
+        List<Backup.Book> books = [];
+        List<Backup.Note> notes = [];
+        string shareName;
+
+        if (kind == "note")
+        {
+            var n = index.NoteById(id) ?? throw new ArgumentException("That note isn't here.");
+            var parentBook = index.BookById(n.BookId)
+                ?? throw new ArgumentException("That note isn't here.");
+            // The note's own book goes in as a root with no parent, so it is the note's only
+            // container on the receiving side.
+            books.Add(parentBook with { ParentId = null });  // 받는 쪽에서 home으로
+            notes.Add(n);
+            shareName = n.Title.Trim().Length > 0 ? n.Title.Trim() : "Untitled";
+        }
+        else
+        {
+            // "all" = 가상 컨테이너 — 서브트리는 최상위 책들.
+            var roots = kind == "all"
+                ? index.HomeBooks(true)
+                : [index.BookById(id) ?? throw new ArgumentException("That book isn't here.")];
+            shareName = kind == "all" ? "X2" : roots[0].Name;
+
+            // Breadth-first walk from the roots. Each book is re-parented to the book it was
+            // reached from, and roots lose their parent, so the subtree stands alone wherever it
+            // is received.
+            var queue = new Queue<(Backup.Book b, long? parentId)>(roots.Select(r => (r, (long?)null)));
+            while (queue.Count > 0)
+            {
+                var (b, p) = queue.Dequeue();
+                books.Add(b with { ParentId = p });
+                notes.AddRange(index.NotesIn(b.Id));
+                foreach (var cb in index.ChildBooks(b.Id, true))
+                    queue.Enqueue((cb, b.Id));
+            }
+        }
+
+        // 선택에 든 노트가 참조하는 리본
+        var refed = new Dictionary<long, Backup.Ribbon>();
+        var nr = new JsonArray();
+        foreach (var n in notes)
+            foreach (var r in index.RibbonsOf(n.Id))
+            {
+                // Keyed by id, so a ribbon used by several notes is written once, while every
+                // note–ribbon pair still goes into the link list.
+                refed[r.Id] = r;
+                nr.Add(new JsonArray { n.Id, r.Id });
+            }
+
+        // 선택된 것이 참조하는 미디어 파일 이름 — 관련 미디어만 보냄
+        var fileNames = new HashSet<string>(StringComparer.Ordinal);
+        foreach (var b in books)
+            if (b.Banner is { } banner) fileNames.Add(banner);
+        foreach (var n in notes)
+        {
+            if (n.Cover is { } cover) fileNames.Add(cover);
+            foreach (var p in NoteHtml.Parse(n.Content))
+            {
+                if (p.Image is { } img) fileNames.Add(img);
+                if (p.File?.Name is { } att) fileNames.Add(att);
+            }
+        }
+
+        var root = new JsonObject
+        {
+            ["format"] = "x2-backup",
+            ["version"] = 1,
+            ["app"] = "x2-share",
+            ["createdAt"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+            ["share"] = kind == "all" ? null : new JsonObject { ["kind"] = kind, ["name"] = shareName },
+            ["books"] = new JsonArray(books.Select(b => (JsonNode)BookJson(b)).ToArray()),
+            ["notes"] = new JsonArray(notes.Select(n => (JsonNode)NoteJson(n)).ToArray()),
+            ["ribbons"] = new JsonArray(refed.Values.Select(r => (JsonNode)new JsonObject
+            {
+                ["id"] = r.Id, ["name"] = r.Name, ["color"] = r.Color,
+                ["sortOrder"] = r.SortOrder, ["createdAt"] = r.CreatedAt,
+            }).ToArray()),
+            ["noteRibbons"] = nr,
+            ["settings"] = new JsonObject(),  // share엔 설정 안 싣는다 — 받는 쪽 설정을 건드리지 않음
+        };
+
+        // leaveOpen keeps the caller's stream usable after the zip is finished. The zip's central
+        // directory is only written when this block disposes, so the stream is complete only after
+        // the closing brace.
+        using (var zip = new ZipArchive(output, ZipArchiveMode.Create, leaveOpen: true))
+        {
+            using (var meta = zip.CreateEntry("x2-backup.json").Open())
+                meta.Write(System.Text.Encoding.UTF8.GetBytes(root.ToJsonString()));
+            foreach (var name in fileNames)
+            {
+                // Names that fail IsSafeName, and files openFile cannot supply (null), are skipped
+                // silently, so the share may lack some referenced media.
+                if (!VaultSnapshot.IsSafeName(name)) continue;
+                var bytes = openFile(name);
+                if (bytes == null) continue;
+                // Store(비압축) — 이미지/오디오는 이미 압축돼 있어 Deflate 는 시간만 먹고 크기는 그대로.
+                using var entry = zip.CreateEntry("media/" + name, CompressionLevel.NoCompression).Open();
+                entry.Write(bytes);
+            }
+        }
+        // The count covers every note packed, which for "all" is the notes of all top-level
+        // subtrees.
+        return notes.Count;
+    }
+
+    private static JsonObject BookJson(Backup.Book b)
+    {
+        var o = new JsonObject
+        {
+            ["id"] = b.Id, ["name"] = b.Name, ["icon"] = b.Icon,
+            ["locked"] = false, ["hidden"] = false, ["sortOrder"] = b.SortOrder,
+            ["createdAt"] = b.CreatedAt, ["updatedAt"] = b.UpdatedAt,
+        };
+        if (b.ParentId is { } p) o["parentId"] = p;
+        if (b.Banner is { } banner) o["banner"] = banner;
+        if (b.Color is { } color) o["color"] = color;
+        return o;
+    }
+
+    private static JsonObject NoteJson(Backup.Note n)
+    {
+        var o = new JsonObject
+        {
+            ["id"] = n.Id, ["bookId"] = n.BookId, ["title"] = n.Title, ["content"] = n.Content,
+            ["plain"] = n.Plain, ["createdAt"] = n.CreatedAt, ["updatedAt"] = n.UpdatedAt,
+            ["sortOrder"] = n.SortOrder,
+        };
+        if (n.Cover is { } c) o["cover"] = c;
+        if (n.PageColor is { } pageColor) o["pageColor"] = pageColor;
+        return o;
+    }
+}

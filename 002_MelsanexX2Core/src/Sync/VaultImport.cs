@@ -1,0 +1,189 @@
+using System.Text.Json.Nodes;
+using Melsanex.X2.Core.Backup;
+using Melsanex.X2.Core.Notes;
+
+namespace Melsanex.X2.Core.Sync;
+
+/// <summary>把一份備份裡的本子、筆記、標籤與媒體檔併進同步存放區。</summary>
+public static class VaultImport
+{
+    /// <summary>匯入了幾本、幾篇,以及第一本新放在最上層的本子。</summary>
+    public sealed record Result(int Books, int Notes, long? FirstBook);
+
+    /// <summary>
+    /// Books are restored before notes so each note's old book id can be mapped to its new one;
+    /// notes whose book was deleted or absent are already dropped.
+    /// </summary>
+    public static Result Import(FileSyncStore store, VaultEdits edits, VaultSnapshot from, Func<long>? clock = null, long? into = null)
+    {
+        // 指定的目標本子不在或已刪掉時,改放最上層
+        if (into is long target)
+        {
+            var existing = store.Get("book", target);
+            // A target that exists but carries a deletedAt number counts as gone, so the import
+            // falls back to the top level.
+            if (existing == null || SyncRecord.Number(existing["deletedAt"]).HasValue)
+                into = null;
+        }
+
+        var share = from.Share;
+        long now = clock?.Invoke() ?? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+
+        var books = from.Books.Where(b => !b.DeletedAt.HasValue).ToList();
+        var liveIds = books.Select(b => b.Id).ToHashSet();
+        // Only notes whose book survived the filter are kept, so the later bookIds lookup always
+        // finds the key.
+        var notes = from.Notes.Where(n => !n.DeletedAt.HasValue && liveIds.Contains(n.BookId)).ToList();
+
+        // 名稱相同(不分大小寫)的標籤沿用既有的,其餘新建
+        var existingRibbons = store.Records()
+            .Where(r => r.Kind == "ribbon")
+            .Select(r => r.Data)
+            .Select(d => (Id: SyncRecord.Number(d["id"]),
+                          Name: d["name"] is JsonValue v && v.TryGetValue<string>(out var s) ? s.Trim() : ""))
+            .Where(x => x.Id.HasValue)
+            .ToList();
+
+        var ribbonMap = new Dictionary<long, long>();
+        foreach (var ribbon in from.Ribbons)
+        {
+            // With no name match the tuple is default, its Id is null, and a new ribbon is created
+            // instead.
+            var match = existingRibbons.FirstOrDefault(x => string.Equals(x.Name, ribbon.Name.Trim(), StringComparison.OrdinalIgnoreCase));
+            ribbonMap[ribbon.Id] = match.Id ?? edits.CreateRibbon(ribbon.Name, ribbon.Color);
+        }
+
+        foreach (var name in from.MediaNames)
+        {
+            // Files already in the store are not overwritten, so an existing media file keeps its
+            // current bytes.
+            if (store.HasFile(name))
+                continue;
+            using var media = from.OpenMedia(name);
+            if (media == null)
+                continue;
+            using var buffer = new MemoryStream();
+            media.CopyTo(buffer);
+            // The copy leaves the buffer at its end; rewinding lets SaveFile read it from the
+            // start.
+            buffer.Position = 0;
+            store.SaveFile(name, buffer);
+        }
+
+        var puts = new List<(string, long, JsonObject)>();
+        var bookIds = new Dictionary<long, long>();
+        long? firstBook = null;
+        int bookCount = 0;
+        long? noteTarget = null;
+
+        if (share?.Kind == "note")
+        {
+            // 分享來的單篇筆記:全部放進指定本子或首頁本子
+            noteTarget = into ?? edits.HomeBookId();
+        }
+        else
+        {
+            // Top-level books go after the last existing sibling: with sort orders 0, 3 and 5 the
+            // next is 6, and with no siblings it is 0.
+            int nextSort = store.Records()
+                .Where(r => r.Kind == "book" && SyncRecord.Number(r.Data["parentId"]) == into)
+                .Select(r => (int)SyncRecord.Number(r.Data["sortOrder"]).GetValueOrDefault())
+                .DefaultIfEmpty(-1)
+                .Max() + 1;
+
+            // 備份裡的首頁本子併進這邊的首頁本子
+            var homes = books
+                .Where(b => !b.ParentId.HasValue && b.Icon == "x2-home" && !b.Hidden)
+                .Select(b => b.Id)
+                .ToHashSet();
+            // Every backup home book maps to the one local home book, so their children land there
+            // and no duplicate home is written.
+            long? home = homes.Count > 0 ? edits.HomeBookId() : null;
+
+            // All ids are assigned before any record is built, so a child listed before its parent
+            // still finds the mapped parent id.
+            foreach (var book in books)
+                bookIds[book.Id] = homes.Contains(book.Id) ? home!.Value : FileSyncStore.NewId();
+
+            foreach (var book in books)
+            {
+                if (homes.Contains(book.Id))
+                    continue;
+
+                // A parent that was deleted or missing yields null here, and the book is then
+                // placed under the target or the top level.
+                long? parent = book.ParentId is long oldParent && bookIds.TryGetValue(oldParent, out var mapped) ? mapped : null;
+                long? parentId = parent ?? into;
+
+                var data = new JsonObject
+                {
+                    ["id"] = bookIds[book.Id],
+                    ["name"] = book.Name,
+                    ["icon"] = book.Icon,
+                    ["locked"] = share == null && book.Locked,
+                    ["hidden"] = share == null && book.Hidden,
+                    ["sortOrder"] = parent.HasValue ? book.SortOrder : nextSort++,
+                    ["createdAt"] = now,
+                    ["updatedAt"] = now,
+                };
+                if (parentId is long pid)
+                    data["parentId"] = pid;
+                if (book.Banner is string banner && store.HasFile(banner))
+                    data["banner"] = banner;
+                if (book.Color is int color)
+                    data["color"] = color;
+
+                puts.Add(("book", bookIds[book.Id], data));
+                bookCount++;
+                if (!parent.HasValue)
+                    firstBook ??= bookIds[book.Id];
+            }
+        }
+
+        // For a shared note the numbering continues after the target book's highest note;
+        // otherwise this value is unused.
+        int noteSort = noteTarget is long targetBook
+            ? store.Records()
+                .Where(r => r.Kind == "note" && SyncRecord.Number(r.Data["bookId"]) == targetBook)
+                .Select(r => (int)SyncRecord.Number(r.Data["sortOrder"]).GetValueOrDefault())
+                .DefaultIfEmpty(-1)
+                .Max() + 1
+            : 0;
+
+        foreach (var note in notes)
+        {
+            long bookId = noteTarget ?? bookIds[note.BookId];
+            long id = FileSyncStore.NewId();
+
+            var data = new JsonObject
+            {
+                ["id"] = id,
+                ["bookId"] = bookId,
+                ["title"] = note.Title,
+                ["content"] = note.Content,
+                ["plain"] = note.Plain.Length > 0 ? note.Plain : NoteWriter.Plain(note.Content),
+                ["createdAt"] = note.CreatedAt,
+                ["updatedAt"] = now,
+                ["sortOrder"] = noteTarget.HasValue ? noteSort++ : note.SortOrder,
+                ["ribbons"] = new JsonArray(from.NoteRibbons
+                    .Where(l => l.NoteId == note.Id && ribbonMap.ContainsKey(l.RibbonId))
+                    .Select(l => ribbonMap[l.RibbonId])
+                    .Distinct()
+                    .Select(x => (JsonNode)x)
+                    .ToArray()),
+            };
+            if (note.Cover is string cover && store.HasFile(cover))
+                data["cover"] = cover;
+            if (note.PageColor is int pageColor)
+                data["pageColor"] = pageColor;
+
+            puts.Add(("note", id, data));
+        }
+
+        // Records are written in one batch only after every book and note is built, so a failure
+        // midway stores none of them.
+        store.PutAll(puts);
+        store.Save();
+        return new Result(bookCount, notes.Count, firstBook);
+    }
+}
