@@ -83,7 +83,7 @@ public sealed class HttpSyncServer : ISyncServer
         return o["seq"]?.GetValue<long>() ?? 0;
     }
 
-    public async Task<(IReadOnlyList<RemoteItem> items, bool more, long seq)> PullAsync(long since,
+    public async Task<(IReadOnlyList<RemoteItem> Items, bool Full, long Cursor)> PullAsync(long since,
         CancellationToken ct)
     {
         // The server returns at most 500 items per call. The caller keeps pulling while "more" is

@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Melsanex.X2.Core.Backup;
 using Melsanex.X2.Core.Notes;
 
 namespace Melsanex.X2.Core.Sync;
@@ -107,7 +108,7 @@ public sealed class SyncRecord
         }
     }
 
-    /// <summary>File names this record references; only safe names are kept (<see cref="NoteHtml.IsSafeName"/>).</summary>
+    /// <summary>File names this record references; only safe names are kept (<see cref="VaultSnapshot.IsSafeName"/>).</summary>
     public IEnumerable<string> Files()
     {
         var f = new List<string>();
@@ -130,7 +131,7 @@ public sealed class SyncRecord
         }
         // Unsafe names are filtered out and duplicates removed, so a file referenced twice is
         // listed once.
-        return f.Where(NoteHtml.IsSafeName).Distinct();
+        return f.Where(VaultSnapshot.IsSafeName).Distinct();
     }
 
     /// <summary>

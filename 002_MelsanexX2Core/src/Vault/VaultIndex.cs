@@ -102,7 +102,7 @@ public sealed class VaultIndex
     private string PlainOf(Note n)
         => _plainCache.TryGetValue(n.Id, out var hit) ? hit
             : _plainCache[n.Id] = NoteHtml.WithoutMarks(
-                string.IsNullOrEmpty(n.Plain) ? NoteHtml.Plain(n.Content) : n.Plain);
+                string.IsNullOrEmpty(n.Plain) ? NoteWriter.Plain(n.Content) : n.Plain);
 
     /// <summary>
     /// Case-insensitive substring search across titles, note content and the
@@ -129,7 +129,7 @@ public sealed class VaultIndex
 
             // The secret check and the masking need the stored plain with its markers still in.
             // PlainOf strips them, so its offsets count only text characters.
-            var storedPlain = string.IsNullOrEmpty(n.Plain) ? NoteHtml.Plain(n.Content) : n.Plain;
+            var storedPlain = string.IsNullOrEmpty(n.Plain) ? NoteWriter.Plain(n.Content) : n.Plain;
             var body = PlainOf(n).IndexOf(q, StringComparison.CurrentCultureIgnoreCase);
             if (body >= 0)
             {
