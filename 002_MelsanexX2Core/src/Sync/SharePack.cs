@@ -123,7 +123,7 @@ public static class SharePack
             ["app"] = "x2-share",
             ["createdAt"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
             ["share"] = kind == "all" ? null : new JsonObject { ["kind"] = kind, ["name"] = shareName },
-            ["books"] = new JsonArray(books.Select(b => (JsonNode)BookJson(b)).ToArray()),
+            ["books"] = new JsonArray(books.Select(b => (JsonNode)BookJson(b, kind == "all")).ToArray()),
             ["notes"] = new JsonArray(notes.Select(n => (JsonNode)NoteJson(n)).ToArray()),
             ["ribbons"] = new JsonArray(refed.Values.Select(r => (JsonNode)new JsonObject
             {
@@ -158,12 +158,13 @@ public static class SharePack
         return notes.Count;
     }
 
-    private static JsonObject BookJson(Backup.Book b)
+    /// <summary>A whole backup keeps its locks and hidden books; a share hands them over open.</summary>
+    private static JsonObject BookJson(Backup.Book b, bool whole)
     {
         var o = new JsonObject
         {
             ["id"] = b.Id, ["name"] = b.Name, ["icon"] = b.Icon,
-            ["locked"] = false, ["hidden"] = false, ["sortOrder"] = b.SortOrder,
+            ["locked"] = whole && b.Locked, ["hidden"] = whole && b.Hidden, ["sortOrder"] = b.SortOrder,
             ["createdAt"] = b.CreatedAt, ["updatedAt"] = b.UpdatedAt,
         };
         if (b.ParentId is { } p) o["parentId"] = p;
