@@ -65,6 +65,32 @@ public sealed class MainWindow : Window
 
     public bool WindowsDark { get; }
 
+    public MainWindow()
+    {
+        State = new LocalStore.State();
+        _host = new ContentControl { HorizontalContentAlignment = HorizontalAlignment.Stretch, VerticalContentAlignment = VerticalAlignment.Stretch };
+        _appLayer = new Grid { Visibility = Visibility.Collapsed };
+        _toastText = new TextBlock { FontSize = 14, TextWrapping = TextWrapping.Wrap, MaxWidth = 520 };
+        _toast = new Border
+        {
+            Child = _toastText, Background = Theme.Brush(Theme.FromArgb(0xEE1E1530)), CornerRadius = new CornerRadius(18),
+            Padding = new Thickness(18, 10, 18, 10), Margin = new Thickness(0, 0, 0, 28), Visibility = Visibility.Collapsed,
+            HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom, IsHitTestVisible = false,
+        };
+        _root = new Grid { Children = { _host, _appLayer, _toast } };
+        Content = _root;
+        // Windows' own app mode: a dark background there means dark mode.
+        WindowsDark = new global::Windows.UI.ViewManagement.UISettings()
+            .GetColorValue(global::Windows.UI.ViewManagement.UIColorType.Background).R < 128;
+        Title = "X2 Notes";
+        _root.PointerPressed += OnPointer;
+        Activated += OnActivated;
+        Closed += OnClosed;
+        AppWindow.Closing += OnClosing;
+        AddKey(VirtualKey.Escape, VirtualKeyModifiers.None, Back);
+        AddKey(VirtualKey.F, VirtualKeyModifiers.Control, OnSearch);
+    }
+
     public void ApplyTheme()
     {
         Theme.Look = State.Theme switch { "dark" or "paper" or "dusk" or "black" => State.Theme, "system" => WindowsDark ? "dark" : "light", _ => "light" };
@@ -499,7 +525,7 @@ public sealed class MainWindow : Window
     {
         StopLive();
         _live = new LiveChannel(new Melsanex.X2.Core.Sync.SyncKeys(key), DeviceId(), Environment.MachineName, null);
-        _live.Changed += _ => DispatcherQueue.TryEnqueue(() => { _ = SyncQuietlyAsync(); });
+        _live.Changed += seq => DispatcherQueue.TryEnqueue(() => { _ = SyncQuietlyAsync(); });
         _live.Connection += on =>
         {
             Log.Write("Live line " + (on ? "connected" : "dropped"));

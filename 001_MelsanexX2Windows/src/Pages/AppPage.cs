@@ -201,7 +201,7 @@ public sealed partial class AppPage
     private void OnResource(CoreWebView2 sender, CoreWebView2WebResourceRequestedEventArgs e)
     {
         // The stored name is the URL path without its leading slash, unescaped; it is checked by
-        // NoteHtml.IsSafeName before any read, so a name that fails the check gets a 404 instead
+        // VaultSnapshot.IsSafeName before any read, so a name that fails the check gets a 404 instead
         // of a vault read.
         var name = Uri.UnescapeDataString(new Uri(e.Request.Uri).AbsolutePath.TrimStart('/'));
         // The deferral holds the request open while the file is read asynchronously; it is
@@ -216,7 +216,7 @@ public sealed partial class AppPage
             {
                 // A missing or refused name comes back as null and is answered with 404, never
                 // with an exception.
-                byte[]? data = NoteHtml.IsSafeName(name) ? await _vault.ReadFileAsync(name) : null;
+                byte[]? data = VaultSnapshot.IsSafeName(name) ? await _vault.ReadFileAsync(name) : null;
                 if (data == null)
                     e.Response = sender.Environment.CreateWebResourceResponse(null, 404, "Not found", "Cache-Control: no-store");
                 else
@@ -243,7 +243,7 @@ public sealed partial class AppPage
 
     /// <summary>The home banner, pill picture, profile photo or cover the vault holds, or null when it holds none.</summary>
     private string? Media(string? name)
-        => name != null && NoteHtml.IsSafeName(name) && (_vault.Snapshot.MediaNames.Contains(name) || (Store?.HasFile(name) ?? false)) ? name : null;
+        => name != null && VaultSnapshot.IsSafeName(name) && (_vault.Snapshot.MediaNames.Contains(name) || (Store?.HasFile(name) ?? false)) ? name : null;
 
     /// <summary>
     /// Everything the page shows, read from the vault's snapshot and index, with this PC's own settings.
@@ -268,7 +268,7 @@ public sealed partial class AppPage
             foreach (var n in index.NotesIn(b.Id))
             {
                 // the first line with text in it, secrets hidden
-                var first = NoteHtml.HideSecrets(n.Plain.Length > 0 ? n.Plain : NoteHtml.Plain(n.Content))
+                var first = NoteHtml.HideSecrets(n.Plain.Length > 0 ? n.Plain : NoteWriter.Plain(n.Content))
                     .Split('\n').Select(l => l.Trim()).FirstOrDefault(l => l.Length > 0) ?? "";
                 notes.Add(new JsonObject
                 {
@@ -546,7 +546,7 @@ public sealed partial class AppPage
                 {
                     var title = SafeFileName(note.Title) is { Length: > 0 } t ? t : "Untitled";
                     string full = (note.Title.Trim().Length > 0 ? note.Title : "Untitled") + "\n\n"
-                                + NoteHtml.HideSecrets(NoteHtml.Plain(note.Content)) + "\n";
+                                + NoteHtml.HideSecrets(NoteWriter.Plain(note.Content)) + "\n";
                     await using (var w = new StreamWriter(zip.CreateEntry(unique(folder + "/" + title + ".txt")).Open()))
                         await w.WriteAsync(full);
                     n++;

@@ -103,6 +103,6 @@ public static class UnlockPage
         // Focus is set only once the column is loaded, since focusing earlier has no effect.
         col.Loaded += (_, _) => password.Focus(FocusState.Programmatic);
 
-        return PageFrame.Build(w, null, Gate.Page(Gate.Tile("\uE8D7"), heading, lead, col), maxWidth: 1100, pad: false);
+        return PageFrame.Build(w, null, Gate.Page(Gate.Tile("\uE8D7"), heading, lead, col), maxWidth: 1100, padding: new Thickness(0));
     }
 }

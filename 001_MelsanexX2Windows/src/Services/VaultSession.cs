@@ -194,7 +194,7 @@ public sealed class VaultSession : IDisposable
     public async Task<byte[]?> ReadFileAsync(string name)
     {
         // The name is checked before either the folder or the media is touched.
-        if (!NoteHtml.IsSafeName(name)) return null;
+        if (!VaultSnapshot.IsSafeName(name)) return null;
 
         var store = Store;
         // The folder takes precedence; the snapshot's media is the fallback when the folder lacks
