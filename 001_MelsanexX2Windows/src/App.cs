@@ -23,6 +23,8 @@ public sealed class App : Application, IXamlMetadataProvider
     {
         // Velopack runs first: an install, update or uninstall hook ends the process here.
         VelopackApp.Build().Run();
+        // The page's own data lives with X2's, where StorageUse counts it as the cache.
+        Environment.SetEnvironmentVariable("WEBVIEW2_USER_DATA_FOLDER", Path.Combine(LocalStore.Root, "WebView2"));
         WinRT.ComWrappersSupport.InitializeComWrappers();
         Start(p =>
         {

@@ -223,7 +223,7 @@ public sealed class MainWindow : Window
 
     public void Navigate(Func<FrameworkElement> page)
     {
-        Leave(() => { if (_current != null) _back.Push(_current); Show(page); });
+        Leave(() => { if (_current != null) _back.Push(_current); _current = page; Swap(page()); });
     }
     public void Replace(Func<FrameworkElement> page)
     {

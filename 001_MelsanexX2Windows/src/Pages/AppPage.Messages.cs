@@ -33,6 +33,12 @@ public sealed partial class AppPage
         {
             case "ready":
                 _ready = true;
+                // Once for the program: a downloaded update shows on whichever page is open then.
+                if (!_updatesHooked)
+                {
+                    _updatesHooked = true;
+                    Updater.Ready += v => _w.DispatcherQueue.TryEnqueue(() => { _w.RefreshApp(); _w.Toast("X2 " + v + " is ready. Restart X2 to update."); });
+                }
                 await SendDataAsync(false, true);
                 break;
             case "open":
