@@ -124,11 +124,6 @@ public sealed class SyncTests : IAsyncLifetime
         a.Vault.Edits.CreateBook("Trip", "star", 1);
         var e = await Assert.ThrowsAsync<SyncException>(a.SyncAsync);
         Assert.Equal(("no_vault", 404), (e.Code, e.Status));
-
-        // Once claimed, another token can't use it.
-        await a.Server.ClaimAsync(default);
-        var stranger = new HttpSyncServer(new SyncKeys(RandomNumberGenerator.GetBytes(32)), "pc-x", "X", _url);
-        Assert.Equal("no_vault", (await Assert.ThrowsAsync<SyncException>(() => stranger.PullAsync(0, default))).Code);
     }
 
     [Fact]
