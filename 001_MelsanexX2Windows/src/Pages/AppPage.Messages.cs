@@ -23,6 +23,13 @@ public sealed partial class AppPage
         static List<long> Ids(JsonObject o, string k) =>
             (o[k] as JsonArray ?? []).Select(n => SyncRecord.Number(n)).OfType<long>().ToList();
         Task Fresh() => SendDataAsync(false);
+        // A picture picked for the message, or null with clear; Go is false when the picker was cancelled.
+        async Task<(bool Go, string? Name)> PictureOrClear()
+        {
+            if (Bool(m, "clear", false)) return (true, null);
+            var name = await PickPictureAsync();
+            return (name is not null, name);
+        }
         async Task ShowTrash() => await Run("X2App.trash(" + J(new JsonArray((Edits?.Trash() ?? []).Select(d => (JsonNode)new JsonObject
         {
             ["kind"] = d.Kind, ["id"] = d.Id, ["title"] = d.Title, ["icon"] = d.Icon, ["deletedAt"] = d.DeletedAt,
@@ -99,9 +106,8 @@ public sealed partial class AppPage
                 break;
             case "banner":
             {
-                var name = Bool(m, "clear", false) ? null : await PickPictureAsync();
-                if (name is null && !Bool(m, "clear", false)) return;
-                Edit(e => e.SetBookBanner(id, name));
+                var (go, name) = await PictureOrClear();
+                if (go) Edit(e => e.SetBookBanner(id, name));
                 break;
             }
             case "orderNotes": Edit(e => e.SetNoteOrder(L(m, "bookId") ?? 0, Ids(m, "ids"))); break;
@@ -110,9 +116,8 @@ public sealed partial class AppPage
             case "pageColor": Edit(e => e.SetPageColor(id, L(m, "color") is null ? null : Color(m, "color"))); break;
             case "cover":
             {
-                var name = Bool(m, "clear", false) ? null : await PickPictureAsync();
-                if (name is null && !Bool(m, "clear", false)) return;
-                Edit(e => e.SetCover(id, name));
+                var (go, name) = await PictureOrClear();
+                if (go) Edit(e => e.SetCover(id, name));
                 break;
             }
             case "noteRibbons": Edit(e => e.SetNoteRibbons(id, Ids(m, "ribbons"))); break;
@@ -177,9 +182,8 @@ public sealed partial class AppPage
             case "setting": Edit(e => e.SetSetting(S(m, "key"), m["value"]?.DeepClone())); break;
             case "settingPicture":
             {
-                var name = Bool(m, "clear", false) ? null : await PickPictureAsync();
-                if (name is null && !Bool(m, "clear", false)) return;
-                Edit(e => e.SetSetting(S(m, "key"), name is null ? null : JsonValue.Create(name)));
+                var (go, name) = await PictureOrClear();
+                if (go) Edit(e => e.SetSetting(S(m, "key"), name is null ? null : JsonValue.Create(name)));
                 break;
             }
             case "secrets":

@@ -170,18 +170,22 @@ public sealed class GoogleDrive
         var all = fields.Append(("client_id", ClientId ?? "")).ToList();
         if (ClientSecret is { Length: > 0 } secret) all.Add(("client_secret", secret));
         using var res = await Http.PostAsync(TokenUrl, new FormUrlEncodedContent(all.Select(f => KeyValuePair.Create(f.Item1, f.Item2))), ct);
-        var o = await ReadAsync(res, ct);
-        if (res.IsSuccessStatusCode && o["access_token"] is not null) return o;
-        throw new DriveException(o["error_description"]?.GetValue<string>() ?? "Google sign-in failed. Sign in again.");
+        const string failed = "Google sign-in failed. Sign in again.";
+        var o = await ReadAsync(res, ct, failed);
+        return o["access_token"] is not null ? o : throw new DriveException(failed);
     }
 
-    /// <summary>The answer as JSON; an error answer becomes a DriveException with Google's message.</summary>
-    private static async Task<JsonObject> ReadAsync(HttpResponseMessage res, CancellationToken ct)
+    /// <summary>
+    /// The answer as JSON; an error answer becomes a DriveException with Google's message: Drive's
+    /// error.message, or the sign-in's error_description, else the fallback.
+    /// </summary>
+    private static async Task<JsonObject> ReadAsync(HttpResponseMessage res, CancellationToken ct, string? fallback = null)
     {
         JsonObject? o = null;
         try { o = JsonNode.Parse(await res.Content.ReadAsStringAsync(ct)) as JsonObject; } catch (System.Text.Json.JsonException) { }
-        if (res.IsSuccessStatusCode || res.RequestMessage?.RequestUri?.AbsoluteUri == TokenUrl) return o ?? new JsonObject();
-        throw new DriveException(o?["error"]?["message"]?.GetValue<string>() ?? $"Google Drive answered {(int)res.StatusCode}.");
+        if (res.IsSuccessStatusCode) return o ?? new JsonObject();
+        var message = o?["error"] is JsonObject e ? e["message"]?.GetValue<string>() : o?["error_description"]?.GetValue<string>();
+        throw new DriveException(message ?? fallback ?? $"Google Drive answered {(int)res.StatusCode}.");
     }
 
     /// <summary>The email in the id token Google just handed over.</summary>
