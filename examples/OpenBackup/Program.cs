@@ -2,6 +2,7 @@
 // notes, and the search hits for an optional query.
 //
 //   dotnet run --project examples/OpenBackup -- <file.x2backup> [query]
+using System.Security.Cryptography;
 using Melsanex.X2.Core.Backup;
 using Melsanex.X2.Core.Vault;
 
@@ -44,8 +45,14 @@ try
     }
     return 0;
 }
-catch (BackupException e)
+catch (Exception e) when (e is BackupException or IOException)
 {
     Console.Error.WriteLine(e.Message);
+    return 1;
+}
+catch (CryptographicException)
+{
+    // Segments past the first are only checked as they are read.
+    Console.Error.WriteLine("This backup file is damaged.");
     return 1;
 }

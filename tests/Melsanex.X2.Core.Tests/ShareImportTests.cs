@@ -17,7 +17,7 @@ public class ShareImportTests
         e.SetBookLocked(trip, true);
         var picture = e.AddPicture(new MemoryStream(Encoding.UTF8.GetBytes("png!")), true);
         var plan = e.CreateNote(trip, "Plan", $"<p>Go</p><img src=\"{picture}\">");
-        e.CreateNote(sub, "List", "<p>socks</p>");
+        e.CreateNote(sub, "List", $"<p>socks, as in <a data-note=\"{plan}\">Plan</a>, not <a data-note=\"5\">Gone</a></p>");
         e.DeleteNote(e.CreateNote(sub, "Old", ""));
         e.SetNoteRibbons(plan, [e.CreateRibbon("Urgent", 3)]);
         e.CreateBook("Other", "star", 4);
@@ -89,7 +89,11 @@ public class ShareImportTests
         Assert.Equal("urgent", index.RibbonsOf(plan.Id).Single().Name);
         Assert.Single(index.Ribbons);
         Assert.Equal("png!", Encoding.UTF8.GetString(to.Bytes(picture)!));
-        Assert.Equal(["List"], index.NotesIn(index.ChildBooks(newTrip.Id).Single().Id).Select(n => n.Title));
+        var list = index.NotesIn(index.ChildBooks(newTrip.Id).Single().Id).Single();
+        Assert.Equal("List", list.Title);
+        // A link to a note that came in the same file follows it to its new id; one to a note that didn't stays.
+        Assert.Contains($"<a data-note=\"{plan.Id}\">Plan</a>", list.Content);
+        Assert.Contains("<a data-note=\"5\">Gone</a>", list.Content);
     }
 
     [Fact]

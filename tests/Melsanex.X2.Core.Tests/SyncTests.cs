@@ -100,11 +100,13 @@ public sealed class SyncTests : IAsyncLifetime
         await a.SyncAsync();
         await b.SyncAsync();
 
-        a.Vault.Edits.SaveNote(note, "Minutes", "<p>from A</p>");
+        var picture = a.Vault.Edits.AddPicture(new MemoryStream(Encoding.UTF8.GetBytes("whiteboard")), true);
+        a.Vault.Edits.SaveNote(note, "Minutes", $"<p>from A</p><img src=\"{picture}\">");
         b.Vault.Edits.SaveNote(note, "Minutes", "<p>from B</p>");
         await a.SyncAsync();
         var sum = await b.SyncAsync();
-        Assert.Equal(1, sum.Conflicts);
+        Assert.Equal((1, 1), (sum.Conflicts, sum.FilesDown));   // B's newer edit wins; A's becomes the copy, picture and all
+        Assert.Equal("whiteboard", Encoding.UTF8.GetString(b.Vault.Bytes(picture)!));
         await a.SyncAsync();
 
         foreach (var d in new[] { a, b })
@@ -112,9 +114,69 @@ public sealed class SyncTests : IAsyncLifetime
             var notes = d.Vault.Store.Records().Where(r => r.Kind == "note").Select(r => r.Data).ToList();
             Assert.Equal(2, notes.Count);
             Assert.Contains(notes, n => n["title"]!.GetValue<string>() == "Minutes (conflict copy)");
-            Assert.Equal(["<p>from A</p>", "<p>from B</p>"], notes.Select(n => n["content"]!.GetValue<string>()).Order());
+            Assert.Equal([$"<p>from A</p><img src=\"{picture}\">", "<p>from B</p>"], notes.Select(n => n["content"]!.GetValue<string>()).Order());
         }
     }
+
+    /// <summary>The server, with the line cut at the first blob download.</summary>
+    private sealed class CutAtBlob(ISyncServer server) : ISyncServer
+    {
+        public Task<long> ClaimAsync(CancellationToken ct) => server.ClaimAsync(ct);
+        public Task<(IReadOnlyList<RemoteItem> Items, bool Full, long Cursor)> PullAsync(long since, CancellationToken ct) => server.PullAsync(since, ct);
+        public Task<IReadOnlyList<PushResult>> PushAsync(IReadOnlyList<PushItem> items, CancellationToken ct) => server.PushAsync(items, ct);
+        public Task<bool> HasBlobAsync(string id, CancellationToken ct) => server.HasBlobAsync(id, ct);
+        public Task PutBlobAsync(string id, Stream sealedBlob, CancellationToken ct) => server.PutBlobAsync(id, sealedBlob, ct);
+        public Task<Stream> GetBlobAsync(string id, CancellationToken ct) => throw new HttpRequestException("cut");
+    }
+
+    [Fact]
+    public async Task ASyncCutPartWayMakesNoConflictCopiesWhenRunAgain()
+    {
+        var (a, b) = Pair();
+        using var _a = a; using var _b = b;
+        await a.Server.ClaimAsync(default);
+        var picture = a.Vault.Edits.AddPicture(new MemoryStream(Encoding.UTF8.GetBytes("map")), true);
+        a.Vault.Edits.CreateNote(a.Vault.Edits.CreateBook("Trip", "star", 1), "Plan", $"<img src=\"{picture}\">");
+        await a.SyncAsync();
+
+        await Assert.ThrowsAsync<HttpRequestException>(() => new SyncEngine(new SyncKeys(b.Vault.Key), new CutAtBlob(b.Server), b.Vault.Store).RunAsync());
+        var again = await b.SyncAsync();
+        Assert.Equal((0, 1), (again.Conflicts, again.FilesDown));
+        Assert.Equal(["Plan"], b.Vault.Store.Records().Where(r => r.Kind == "note").Select(r => r.Data["title"]!.GetValue<string>()));
+    }
+
+    [Fact]
+    public async Task WritingInABookDeletedElsewhereSurvivesAndComesBack()
+    {
+        var (a, b) = Pair();
+        using var _a = a; using var _b = b;
+        await a.Server.ClaimAsync(default);
+        var book = a.Vault.Edits.CreateBook("Trip", "star", 1);
+        var plan = a.Vault.Edits.CreateNote(book, "Plan", "<p>v1</p>");
+        a.Vault.Edits.CreateNote(book, "Untouched", "<p>v1</p>");
+        await a.SyncAsync();
+        await b.SyncAsync();
+
+        a.Vault.Edits.DeleteBook(book);
+        a.Vault.Edits.EmptyTrash();
+        await a.SyncAsync();
+        b.Vault.Edits.SaveNote(plan, "Plan", "<p>v2</p>");
+        b.Vault.Edits.CreateNote(book, "New", "<p>written offline</p>");
+        var sum = await b.SyncAsync();
+        Assert.Equal(3, sum.Pushed);                               // the book, the edited note and the new one
+        await a.SyncAsync();
+
+        foreach (var d in new[] { a, b })
+        {
+            var index = d.Vault.Index();
+            Assert.Equal("Trip", index.BookById(book)!.Name);
+            Assert.Equal(["New", "Plan"], index.NotesIn(book).Select(n => n.Title).Order());
+        }
+    }
+
+    [Fact]
+    public void ANumberMayComeAsAString() =>
+        Assert.Equal(1099511627776L, SyncRecord.Number(JsonNode.Parse("\"1099511627776\"")));
 
     [Fact]
     public async Task AVaultNeverClaimedIsNoVault()

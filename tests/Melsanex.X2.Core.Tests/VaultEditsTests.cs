@@ -89,6 +89,7 @@ public class VaultEditsTests
         Assert.Equal(("<p>hello</p>", 0x123456, "img_c.png"), (n1.Content, n1.PageColor!.Value, n1.Cover));
         Assert.Equal("Red", index.RibbonsOf(one).Single().Name);
         Assert.True(e.UpdateRibbon(ribbon, "Blue", 8));
+        Assert.Equal(_now, SyncRecord.Number(v.Store.Get("ribbon", ribbon)!["updatedAt"]));   // so the later rename wins a sync
         e.DeleteRibbon(ribbon);
         index = v.Index();
         Assert.Empty(index.Ribbons);

@@ -69,15 +69,20 @@ public sealed class SyncEngine
       if (known != null && known.Seq >= seq) continue;             // already have it
       recordsNow.TryGetValue(id, out var mine);
       // A local change means our current hash differs from the hash last synced; null vs null
-      // (never seen, not present) counts as unchanged.
-      bool mineChanged = mine?.Hash != known?.Hash;
+      // (never seen, not present) counts as unchanged, and so does a local record that already
+      // equals the incoming one (applied by a run that was cut before it saved).
+      bool mineChanged = mine?.Hash != known?.Hash && mine?.Hash != rec.Hash;
       // Last-writer-wins by UpdatedAt: a strictly newer local edit keeps the item, and the remote
       // note is saved as a conflict copy. The known seq and hash still advance, so the push step
       // sees our hash differ and sends our version over the remote one.
       if (mineChanged && mine != null && mine.UpdatedAt > rec.UpdatedAt)
       {
         conflicts++;                                               // our own newer edit wins the item
-        if (rec.Kind == "note") store.KeepConflictCopy(rec);
+        if (rec.Kind == "note")
+        {
+          store.KeepConflictCopy(rec);
+          foreach (var f in rec.Files()) if (!store.HasFile(f)) pending.Add(f);
+        }
         state.KnownItems[id] = new SyncState.Known { Seq = seq, Hash = rec.Hash, Kind = rec.Kind, RecordId = rec.Id };
         continue;
       }
@@ -104,9 +109,13 @@ public sealed class SyncEngine
       if (state.KnownItems.TryGetValue(id, out var known) && known.Seq < seq)
       {
         recordsNow.TryGetValue(id, out var mine);
-        // A locally edited item survives a remote delete. Clearing the known hash makes it look
-        // new, so the push step re-creates it.
-        if (mine?.Hash != known.Hash && mine != null) { conflicts++; known.Seq = seq; known.Hash = null; }
+        // A locally edited item survives a remote delete, and so does a book that still holds
+        // locally edited or new notes. Clearing the known hash makes it look new, so the push
+        // step re-creates it.
+        bool holdsMine = known.Kind == "book" && store.Records().Any(r => r.Kind == "note"
+          && SyncRecord.Number(r.Data["bookId"])?.ToString() == known.RecordId
+          && (!state.KnownItems.TryGetValue(keys.ItemId(r.Kind, r.Id), out var k) || k.Hash != r.Hash));
+        if ((mine?.Hash != known.Hash || holdsMine) && mine != null) { conflicts++; known.Seq = seq; known.Hash = null; }
         else { store.Remove(known.Kind, known.RecordId); pulled++; known.Seq = seq; known.Hash = null; }
       }
     }

@@ -48,7 +48,7 @@ public sealed class SyncRecord
     /// missing node, yields null.
     /// </summary>
     public static long? Number(JsonNode n) => n is JsonValue v
-        ? v.TryGetValue<long>(out var l) ? l : v.TryGetValue<int>(out var i) ? i : v.TryGetValue<double>(out var d) ? (long)d : long.TryParse(v.ToJsonString(), out var p) ? p : (long?)null
+        ? v.TryGetValue<long>(out var l) ? l : v.TryGetValue<int>(out var i) ? i : v.TryGetValue<double>(out var d) ? (long)d : v.TryGetValue<string>(out var t) && long.TryParse(t, out var p) ? p : (long?)null
         : null;
 
     /// <summary>body plaintext: {"v":1,"kind","data"}.</summary>

@@ -274,7 +274,7 @@ public sealed class VaultEdits
         var d = store.Get("ribbon", id);
         if (d == null) return false;
         if (S(d, "name") == name.Trim() && L(d, "color") == color) return false;
-        d["name"] = name.Trim(); d["color"] = color;
+        d["name"] = name.Trim(); d["color"] = color; d["updatedAt"] = Now();
         store.Put("ribbon", id, d);
         return true;
     }

@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using Melsanex.X2.Core.Backup;
 using Melsanex.X2.Core.Notes;
 
@@ -9,6 +10,9 @@ public static class VaultImport
 {
     /// <summary>匯入了幾本、幾篇,以及第一本新放在最上層的本子。</summary>
     public sealed record Result(int Books, int Notes, long? FirstBook);
+
+    /// <summary>The note id in a link to a note, <c>&lt;a data-note="…"&gt;</c>.</summary>
+    private static readonly Regex NoteLink = new(@"(<a\b[^>]*?(?<![\w-])data-note\s*=\s*[""']?)(\d+)", RegexOptions.IgnoreCase);
 
     /// <summary>
     /// Books are restored before notes so each note's old book id can be mapped to its new one;
@@ -150,17 +154,22 @@ public static class VaultImport
                 .Max() + 1
             : 0;
 
+        // Every note's new id is drawn first, so links between notes of this file follow them.
+        var noteIds = new Dictionary<long, long>();
+        foreach (var note in notes) noteIds.TryAdd(note.Id, FileSyncStore.NewId());
+
         foreach (var note in notes)
         {
             long bookId = noteTarget ?? bookIds[note.BookId];
-            long id = FileSyncStore.NewId();
+            long id = noteIds[note.Id];
 
             var data = new JsonObject
             {
                 ["id"] = id,
                 ["bookId"] = bookId,
                 ["title"] = note.Title,
-                ["content"] = note.Content,
+                ["content"] = NoteLink.Replace(note.Content, m => long.TryParse(m.Groups[2].Value, out var old)
+                    && noteIds.TryGetValue(old, out var linked) ? m.Groups[1].Value + linked : m.Value),
                 ["plain"] = note.Plain.Length > 0 ? note.Plain : NoteWriter.Plain(note.Content),
                 ["createdAt"] = note.CreatedAt,
                 ["updatedAt"] = now,
