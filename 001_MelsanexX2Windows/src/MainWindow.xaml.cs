@@ -45,7 +45,8 @@ public sealed class MainWindow : Window
     public LocalStore.State State { get; private set; }
     public VaultSession? Vault { get; private set; }
     public GoogleDrive? Drive { get; private set; }
-    public const string OwnerEmail = "owner@mail.example";
+    /// <summary>The owner's Google account, from the setting X2_OWNER_EMAIL.</summary>
+    public static string OwnerEmail => Environment.GetEnvironmentVariable("X2_OWNER_EMAIL") is { Length: > 0 } email ? email : "owner@mail.example";
 
     public bool IsOwner
     {
@@ -524,7 +525,7 @@ public sealed class MainWindow : Window
     private void StartLive(byte[] key)
     {
         StopLive();
-        _live = new LiveChannel(new Melsanex.X2.Core.Sync.SyncKeys(key), DeviceId(), Environment.MachineName, null);
+        _live = new LiveChannel(new Melsanex.X2.Core.Sync.SyncKeys(key), DeviceId(), Environment.MachineName, VaultSession.SyncUrl);
         _live.Changed += seq => DispatcherQueue.TryEnqueue(() => { _ = SyncQuietlyAsync(); });
         _live.Connection += on =>
         {

@@ -1,5 +1,5 @@
 // X2's main screen, shown by AppPage in WebView2. Everything it shows comes from X2App.data; what
-// it asks for goes to the host as chrome.webview.postMessage({t, ...}) (shared/APP_PAGE.md).
+// it asks for goes to the host as chrome.webview.postMessage({t, ...}).
 (() => {
   'use strict';
 

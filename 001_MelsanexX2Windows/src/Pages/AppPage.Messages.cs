@@ -8,7 +8,7 @@ using WP = Windows.Storage.Pickers.PickerLocationId;
 
 namespace Melsanex.X2.Windows.Pages;
 
-/// <summary>The page's messages (shared/APP_PAGE.md): what the host does for each.</summary>
+/// <summary>The page's messages: what the host does for each.</summary>
 public sealed partial class AppPage
 {
     private async Task HandleAsync(JsonObject m)
@@ -32,7 +32,7 @@ public sealed partial class AppPage
         }
         async Task ShowTrash() => await Run("X2App.trash(" + J(new JsonArray((Edits?.Trash() ?? []).Select(d => (JsonNode)new JsonObject
         {
-            ["kind"] = d.Kind, ["id"] = d.Id, ["title"] = d.Title, ["icon"] = d.Icon, ["deletedAt"] = d.DeletedAt,
+            ["kind"] = d.Kind, ["id"] = d.Id, ["title"] = NoteHtml.HideSecrets(d.Title), ["icon"] = d.Icon, ["deletedAt"] = d.DeletedAt,
             ["inside"] = d.Inside, ["where"] = d.Where,
         }).ToArray())) + ")");
 
@@ -135,7 +135,7 @@ public sealed partial class AppPage
                 foreach (var h in index.Search(q).Where(h => !h.Path.Any(b => b.Locked && !IsUnlocked(b))))
                     hits.Add(new JsonObject
                     {
-                        ["id"] = h.Note.Id, ["title"] = h.Note.Title,
+                        ["id"] = h.Note.Id, ["title"] = NoteHtml.HideSecrets(h.Note.Title),
                         ["path"] = new JsonArray(h.Path.Select(b => (JsonNode)b.Name).ToArray()),
                         ["where"] = h.Where, ["snippet"] = h.Snippet, ["matchStart"] = h.MatchStart, ["matchLength"] = h.MatchLength,
                         ["chips"] = new JsonArray(ChipsMatching(h.Note.Content, q).Select(c => (JsonNode)c).ToArray()),

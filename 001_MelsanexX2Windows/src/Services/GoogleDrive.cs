@@ -102,14 +102,16 @@ public sealed class GoogleDrive
         string? pageToken = null;
         do
         {
-            var url = FilesUrl + "?" + Form(("spaces", "appDataFolder"), ("q", "trashed = false and name contains '.x2backup'"),
+            var url = FilesUrl + "?" + Form(("spaces", "appDataFolder"), ("q", "trashed = false"),
                 ("orderBy", "modifiedTime desc"), ("fields", "nextPageToken,files(id,name,size,modifiedTime)"), ("pageSize", "100"))
                 + (pageToken is null ? "" : "&pageToken=" + Uri.EscapeDataString(pageToken));
             using var res = await SendAsync(new HttpRequestMessage(HttpMethod.Get, url), ct);
             var o = await ReadAsync(res, ct);
+            // Drive's `name contains` matches only the start of words, so the ending is checked here.
             foreach (var f in o["files"] as JsonArray ?? [])
-                if (f?["id"]?.GetValue<string>() is { } id)
-                    items.Add(new BackupItem(id, f["name"]?.GetValue<string>() ?? "",
+                if (f?["id"]?.GetValue<string>() is { } id && f["name"]?.GetValue<string>() is { } name
+                    && name.EndsWith(".x2backup", StringComparison.OrdinalIgnoreCase))
+                    items.Add(new BackupItem(id, name,
                         DateTimeOffset.TryParse(f["modifiedTime"]?.GetValue<string>(), out var at) ? at : DateTimeOffset.MinValue,
                         long.TryParse(f["size"]?.GetValue<string>(), out var size) ? size : 0));
             pageToken = o["nextPageToken"]?.GetValue<string>();

@@ -14,8 +14,8 @@ namespace Melsanex.X2.Windows.Services
         // uninstall entry of the retired installer
         const string OldInstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{A08B3367-DED6-44A1-90F0-0305F24706C4}_is1";
 
-        /// <summary>Where new releases are published.</summary>
-        public const string Feed = "https://downloads.example/x2/";
+        /// <summary>Where new releases are published, from the setting X2_UPDATE_URL.</summary>
+        public static string Feed => Environment.GetEnvironmentVariable("X2_UPDATE_URL") is { Length: > 0 } url ? url : "https://downloads.example/x2/";
 
         static UpdateManager? _mgr;
         static UpdateInfo? _ready;

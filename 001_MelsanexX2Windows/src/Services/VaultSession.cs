@@ -56,6 +56,9 @@ public sealed class VaultSession : IDisposable
     public HashSet<long> UnlockedBooks { get; } = [];
     public bool SecretsOpen { get; set; }
 
+    /// <summary>The sync server, from the setting X2_SYNC_URL.</summary>
+    public static string SyncUrl => Environment.GetEnvironmentVariable("X2_SYNC_URL") is { Length: > 0 } url ? url : HttpSyncServer.DefaultUrl;
+
     /// <summary>
     /// Opens a vault that syncs: it lives as a folder under <see cref="LocalStore"/>, and
     /// <see cref="Edits"/> and <see cref="SyncNowAsync"/> work.
@@ -65,7 +68,7 @@ public sealed class VaultSession : IDisposable
         var keys = new SyncKeys(key);
         var stores = Path.Combine(LocalStore.Root, "vault", keys.Vault);
         var store = new FileSyncStore(stores, key, keys);
-        var server = new HttpSyncServer(keys, device, deviceName);
+        var server = new HttpSyncServer(keys, device, deviceName, SyncUrl);
         return new VaultSession(store, new SyncEngine(keys, server, store));
     }
 
