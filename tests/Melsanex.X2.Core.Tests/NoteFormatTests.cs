@@ -56,6 +56,10 @@ public class NoteFormatTests
             + "<p>line<br>break<br></p><ul><li><p>item</p></li></ul>last<br>";
         Assert.Equal("<p>Hello world</p><p><b>bold</b> and <i>it</i></p><p></p><p>plain <span style=\"color:#FF0000\">red</span></p>"
             + "<p>line\nbreak</p><ul><li>item</li></ul><p>last</p>", NoteWriter.Canonical(browser));
+
+        // Chromium puts a list made on a line inside that line's p; a centred line keeps its hidden password.
+        Assert.Equal("<p>first</p><ol><li>second</li></ol><p style=\"text-align:center\">pw <kbd>secret</kbd> here</p>",
+            NoteWriter.Canonical("<p>first</p><p><ol><li>second</li></ol></p><p style=\"text-align: center;\">pw <kbd>secret</kbd> here</p>"));
     }
 
     [Fact]

@@ -258,8 +258,11 @@
     if (body && s.rangeCount && body.contains(s.anchorNode)) caret = s.getRangeAt(0).cloneRange();
   });
   function focusCaret(body) {
+    // A selection still in the note is where the last tool left it; only one lost to a dialog or
+    // the host is put back.
+    const s = getSelection(), inside = s.rangeCount && body.contains(s.anchorNode);
     body.focus();
-    if (caret && body.contains(caret.startContainer)) { const s = getSelection(); s.removeAllRanges(); s.addRange(caret); }
+    if (!inside && caret && body.contains(caret.startContainer)) { s.removeAllRanges(); s.addRange(caret); }
   }
 
   function touched() {
@@ -364,7 +367,8 @@
   // The editing tools: a button for each block type and inline style the format has.
   function tools(n) {
     const body = () => $('#body');
-    const cmd = (c, v) => { body().focus(); document.execCommand('styleWithCSS', false, c === 'foreColor'); document.execCommand(c, false, v); touched(); };
+    // Each tool acts where the note's selection was, also after a dialog took the focus.
+    const cmd = (c, v) => { focusCaret(body()); document.execCommand('styleWithCSS', false, c === 'foreColor'); document.execCommand(c, false, v); touched(); };
     const block = () => {
       const s = getSelection();
       let el = s.anchorNode && (s.anchorNode.nodeType === 1 ? s.anchorNode : s.anchorNode.parentElement);
@@ -372,6 +376,10 @@
       return el && el.id !== 'body' && body().contains(el) ? el : null;
     };
     const para = (cls, attrs) => {
+      focusCaret(body());
+      // A list item leaves its list first, so it becomes the line asked for.
+      const item = block();
+      if (item && item.tagName === 'LI') cmd(item.parentElement.tagName === 'OL' ? 'insertOrderedList' : 'insertUnorderedList');
       cmd('formatBlock', 'p');
       const b = block();
       if (!b) return;
@@ -380,6 +388,7 @@
       touched();
     };
     const wrap = (tag, attrs) => {
+      focusCaret(body());
       const s = getSelection();
       if (!s.rangeCount || s.isCollapsed || !body().contains(s.anchorNode)) return toast('Select some text first.');
       const r = s.getRangeAt(0);
@@ -388,6 +397,13 @@
       el.append(r.extractContents());
       r.insertNode(el);
       touched();
+    };
+    // Chromium splits a line around a part that can't be edited, so the masks are editable while it aligns.
+    const justify = c => {
+      const masks = [...body().querySelectorAll('kbd[contenteditable="false"]')];
+      for (const k of masks) k.removeAttribute('contenteditable');
+      cmd(c);
+      for (const k of masks) k.contentEditable = 'false';
     };
     const insert = html => { focusCaret(body()); document.execCommand('insertHTML', false, html); dress(body()); touched(); };
     const sep = () => h('span.sep');
@@ -415,9 +431,10 @@
       btn('Mark', async () => { const r = await ask('Mark colour', [{ key: 'c', type: 'color', value: '#ffee58' }]); if (r) wrap('mark', { style: 'background:' + r.c }); }),
       btn('Colour', async () => { const r = await ask('Text colour', [{ key: 'c', type: 'color', value: '#d32f2f' }]); if (r) cmd('foreColor', r.c); }),
       btn('Size', async () => { const r = await ask('Text size (px)', [{ key: 's', type: 'number', value: '20' }]); if (r && Number(r.s) > 0) wrap('span', { style: 'font-size:' + Math.round(Number(r.s)) + 'px' }); }),
-      btn('⯇', () => cmd('justifyLeft')), btn('≡', () => cmd('justifyCenter')), btn('⯈', () => cmd('justifyRight')),
+      btn('⯇', () => justify('justifyLeft')), btn('≡', () => justify('justifyCenter')), btn('⯈', () => justify('justifyRight')),
       btn('Line colour', async () => {
         const r = await ask('Line background', [{ key: 'c', type: 'color', value: '#fff3c4' }]);
+        focusCaret(body());
         const b = block();
         if (r && b) { b.setAttribute('data-bg', r.c); b.style.background = r.c; touched(); }
       }),
@@ -509,7 +526,7 @@
         onchange: e => s('lockMinutes', Number(e.target.value)) }), ' minutes away'),
       toggle('Ask for Windows Hello before showing hidden passwords', pc.secretsHello, v => s('secretsHello', v)),
       toggle('Check spelling', pc.spellcheck, v => s('spellcheck', v)),
-      !D.secretsOpen ? btn('Show hidden passwords', () => post({ t: 'secrets' })) : null);
+      !D.secretsOpen ? btn('Show hidden passwords', () => post({ t: 'secrets' })) : '');
 
     if (D.canEdit) {
       const set = (k, v) => post({ t: 'setting', key: k, value: v });
@@ -541,7 +558,7 @@
     main.append(h('h2.section', null, 'Sync and backups'),
       h('div', null, sync.on ? (sync.problem || 'Syncing with your phone' + (sync.live ? ', live' : '')) : D.local ? 'This vault is on this PC only.' : 'Showing a backup' + (pc.backupTime ? ' from ' + day(pc.backupTime) : '') + '.'),
       h('div.actions', null,
-        btn(sync.on ? 'Sync now' : 'Check for a newer backup', () => post({ t: 'sync' })),
+        sync.on ? btn('Sync now', () => post({ t: 'sync' })) : !D.local ? btn('Check for a newer backup', () => post({ t: 'sync' })) : null,
         btn('Open a shared file or backup', () => post({ t: 'openFile' })),
         btn('Save a whole backup', () => post({ t: 'share', kind: 'all' })),
         btn('Export as text', () => post({ t: 'export' }))));
@@ -551,7 +568,7 @@
       h('div.actions', null,
         btn('Check for updates', () => post({ t: 'updates' })),
         up.ready ? btn('Restart to update to ' + up.ready, () => post({ t: 'restart' }), 'main') : null),
-      up.oldInstall ? h('div.muted', null, 'An older X2 is still installed. Remove it in Windows Settings > Apps.') : null);
+      up.oldInstall ? h('div.muted', null, 'An older X2 is still installed. Remove it in Windows Settings > Apps.') : '');
 
     main.append(h('h2.section', null, 'This PC and X2'),
       h('div.actions', null,
@@ -575,7 +592,8 @@
   $('#search').addEventListener('input', e => {
     clearTimeout(searchTimer);
     const q = e.target.value;
-    searchTimer = setTimeout(() => { if (q.trim()) post({ t: 'search', q }); }, 250);
+    // An emptied box leaves the results, back to where the search began.
+    searchTimer = setTimeout(() => { if (q.trim()) post({ t: 'search', q }); else if (at.name === 'results') goBack(); }, 250);
   });
   document.addEventListener('keydown', e => { if (e.key === 'Escape' && !$('#dialog').open && at.name !== 'home') goBack(); });
 

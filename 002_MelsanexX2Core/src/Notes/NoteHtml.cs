@@ -79,6 +79,8 @@ public static partial class NoteHtml
                     Start(Block(name, attrs, lists), true);
                     break;
                 case "ul" or "ol":
+                    // A browser puts a list made on a line inside that line's p, which is then only a wrapper.
+                    if (!close && open is { Type: BlockType.Body } && explicit_ && inner.ToString().Trim().Length == 0) { open = null; inner.Clear(); }
                     Close();
                     if (!close) lists.Push(name == "ol" ? BlockType.Number : BlockType.Bullet);
                     else if (lists.Count > 0) lists.Pop();
