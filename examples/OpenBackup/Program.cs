@@ -4,6 +4,7 @@
 //   dotnet run --project examples/OpenBackup -- <file.x2backup> [query]
 using System.Security.Cryptography;
 using Melsanex.X2.Core.Backup;
+using Melsanex.X2.Core.Notes;
 using Melsanex.X2.Core.Vault;
 
 if (args.Length < 1)
@@ -29,7 +30,7 @@ try
         var pad = new string(' ', depth * 2);
         Console.WriteLine($"{pad}[{book.Name}]{(index.IsLocked(book.Id) ? " (locked)" : "")}{(book.Hidden ? " (hidden)" : "")}");
         foreach (var note in index.NotesIn(book.Id))
-            Console.WriteLine($"{pad}  - {(note.Title.Trim().Length > 0 ? note.Title : "Untitled")}");
+            Console.WriteLine($"{pad}  - {(note.Title.Trim().Length > 0 ? NoteHtml.HideSecrets(note.Title) : "Untitled")}");
         foreach (var child in index.ChildBooks(book.Id, showHidden: true)) Print(child, depth + 1);
     }
 
@@ -41,7 +42,7 @@ try
         var hits = index.Search(args[1]);
         Console.WriteLine($"\n{hits.Count} hits for \"{args[1]}\"");
         foreach (var hit in hits)
-            Console.WriteLine($"  {hit.Note.Title} ({string.Join(" / ", hit.Path.Select(b => b.Name))}) - {hit.Where}: {hit.Snippet}");
+            Console.WriteLine($"  {NoteHtml.HideSecrets(hit.Note.Title)} ({string.Join(" / ", hit.Path.Select(b => b.Name))}) - {hit.Where}: {hit.Snippet}");
     }
     return 0;
 }

@@ -79,7 +79,7 @@ public class BackupTests
          "ribbons":[{"id":5}],
          "noteRibbons":[[7,5],["9",5],[11,5],[12,6]]}
         """;
-        using var file = Open(TestVault.Zip(json, "media/ok.png", "media/../evil.png", "media/sub/x.png", "media/"));
+        using var file = Open(TestVault.Zip(json, "media/ok.png", "media/../evil.png", "media/sub/x.png", "media/", "media\\back.png"));
         using var snap = VaultSnapshot.Read(file.OpenBody([]));
 
         Assert.Equal(new Book(1, "Book", "star", null, false, false, 1, snap.Books[0].CreatedAt, snap.Books[0].UpdatedAt, null!, null, null), snap.Books[0]);
@@ -88,7 +88,9 @@ public class BackupTests
         Assert.Equal("ok.png", snap.Notes.Single(n => n.Id == 12).Cover);
         Assert.Equal("Ribbon", snap.Ribbons.Single().Name);
         Assert.Equal([new NoteRibbon(7, 5)], snap.NoteRibbons);
-        Assert.Equal(["ok.png"], snap.MediaNames);
+        Assert.Equal(["ok.png", "back.png"], snap.MediaNames);
+        // A file stored with a backslash opens under the name it is listed by.
+        Assert.Equal("bytes of media\\back.png", new StreamReader(snap.OpenMedia("back.png")!).ReadToEnd());
         Assert.Equal(new Melsanex.X2.Core.Sync.SharePack.Info("book", "Trip"), snap.Share);
     }
 }

@@ -136,13 +136,23 @@ public sealed class SyncTests : IAsyncLifetime
         using var _a = a; using var _b = b;
         await a.Server.ClaimAsync(default);
         var picture = a.Vault.Edits.AddPicture(new MemoryStream(Encoding.UTF8.GetBytes("map")), true);
-        a.Vault.Edits.CreateNote(a.Vault.Edits.CreateBook("Trip", "star", 1), "Plan", $"<img src=\"{picture}\">");
+        var note = a.Vault.Edits.CreateNote(a.Vault.Edits.CreateBook("Trip", "star", 1), "Plan", $"<img src=\"{picture}\">");
         await a.SyncAsync();
 
         await Assert.ThrowsAsync<HttpRequestException>(() => new SyncEngine(new SyncKeys(b.Vault.Key), new CutAtBlob(b.Server), b.Vault.Store).RunAsync());
         var again = await b.SyncAsync();
         Assert.Equal((0, 1), (again.Conflicts, again.FilesDown));
         Assert.Equal(["Plan"], b.Vault.Store.Records().Where(r => r.Kind == "note").Select(r => r.Data["title"]!.GetValue<string>()));
+
+        // B's newer edit wins, and a cut run has kept A's as the one conflict copy.
+        var photo = a.Vault.Edits.AddPicture(new MemoryStream(Encoding.UTF8.GetBytes("photo")), true);
+        a.Vault.Edits.SaveNote(note, "Plan", $"<img src=\"{photo}\">");
+        await a.SyncAsync();
+        b.Vault.Edits.SaveNote(note, "Plan", "<p>from B</p>");
+        await Assert.ThrowsAsync<HttpRequestException>(() => new SyncEngine(new SyncKeys(b.Vault.Key), new CutAtBlob(b.Server), b.Vault.Store).RunAsync());
+        again = await b.SyncAsync();
+        Assert.Equal((0, 1), (again.Conflicts, again.FilesDown));
+        Assert.Equal(["Plan", "Plan (conflict copy)"], b.Vault.Store.Records().Where(r => r.Kind == "note").Select(r => r.Data["title"]!.GetValue<string>()).Order());
     }
 
     [Fact]

@@ -160,4 +160,16 @@ public class VaultEditsTests
         e.DeleteForever("book", book);
         Assert.Empty(v.Store.Records().Where(r => r.Kind is "book" or "note"));
     }
+
+    [Fact]
+    public void ASaveThatFailedIsWrittenByTheNextFlush()
+    {
+        using var v = New();
+        var book = v.Edits.CreateBook("Trip", "star", 1);
+        var blocker = Directory.CreateDirectory(Path.Combine(v.Dir, "vault.bin.tmp"));
+        Assert.Throws<UnauthorizedAccessException>(v.Store.Save);
+        blocker.Delete();
+        v.Store.Flush();
+        Assert.NotNull(new FileSyncStore(v.Dir, v.Key, new SyncKeys(v.Key)).Get("book", book));
+    }
 }

@@ -73,4 +73,15 @@ public class VaultIndexTests
         Assert.All(book, h => Assert.Equal("In Travel plans", h.Where));
         Assert.Empty(index.Search("   "));
     }
+
+    [Fact]
+    public void SearchShowsNothingOfALockedBookOrAHiddenPasswordInATitle()
+    {
+        var index = Index("""[{"id":1,"name":"Diary","locked":true},{"id":2,"name":"Inner","parentId":1},{"id":3,"name":"Trip"}]""",
+            "[" + Note(10, 2, "Day", "<p>met Lisbon friends</p>") + "," + Note(11, 3, "Bank \u2063pin 4321\u2063", "") + "]");
+
+        Assert.Equal(("Locked", "••••••", -1), index.Search("lisbon").Select(h => (h.Where, h.Snippet, h.MatchStart)).Single());
+        Assert.Equal("met Lisbon friends", index.Search("lisbon", unlocked: new HashSet<long> { 1 }).Single().Snippet);
+        Assert.Equal(("Bank ••••••", -1), index.Search("4321").Select(h => (h.Snippet, h.MatchStart)).Single());
+    }
 }

@@ -132,7 +132,7 @@ public sealed partial class AppPage
             {
                 var q = S(m, "q");
                 var hits = new JsonArray();
-                foreach (var h in index.Search(q).Where(h => !h.Path.Any(b => b.Locked && !IsUnlocked(b))))
+                foreach (var h in index.Search(q, unlocked: _vault.UnlockedBooks).Where(h => !h.Path.Any(b => b.Locked && !IsUnlocked(b))))
                     hits.Add(new JsonObject
                     {
                         ["id"] = h.Note.Id, ["title"] = NoteHtml.HideSecrets(h.Note.Title),

@@ -98,8 +98,8 @@ public sealed class VaultSnapshot : IDisposable
     /// They only work until the snapshot is disposed, because the archive is also passed as the
     /// owner.
     /// </summary>
-    private VaultSnapshot(ZipArchive zip) : this(ReadJson(zip), n => zip.GetEntry("media/" + n)?.Open(),
-        n => zip.GetEntry("studio/" + n)?.Open(), Names(zip, "media/"), Names(zip, "studio/"), zip) { }
+    private VaultSnapshot(ZipArchive zip) : this(ReadJson(zip), n => (zip.GetEntry("media/" + n) ?? zip.GetEntry("media\\" + n))?.Open(),
+        n => (zip.GetEntry("studio/" + n) ?? zip.GetEntry("studio\\" + n))?.Open(), Names(zip, "media/"), Names(zip, "studio/"), zip) { }
 
     private static JsonObject ReadJson(ZipArchive zip)
     {

@@ -67,7 +67,7 @@ public sealed class FileSyncStore : ISyncStore
             _pending = true;
             // The timer is created once and re-armed on each change, so a burst of edits within
             // 500 ms collapses into a single save; exceptions are swallowed because nothing waits
-            // on the timer thread.
+            // on the timer thread, and a failed save stays pending for the next save or Flush.
             _saveTimer ??= new Timer(_ => { try { Flush(); } catch { } });
             _saveTimer.Change(500, Timeout.Infinite);
         }
@@ -75,7 +75,7 @@ public sealed class FileSyncStore : ISyncStore
 
     /// <summary>
     /// The pending check is done under the lock but Save runs after releasing it; Save takes the
-    /// lock itself and clears the flag, so a second Flush finds nothing to do.
+    /// lock itself and clears the flag once written, so a second Flush finds nothing to do.
     /// </summary>
     public void Flush() { lock (_gate) { if (!_pending) return; } Save(); }
 
@@ -83,7 +83,6 @@ public sealed class FileSyncStore : ISyncStore
     {
         lock (_gate)
         {
-            _pending = false;
             var items = new JsonObject();
             foreach (var (k, v) in _items) items[k] = v.DeepClone();
             var doc = new JsonObject { ["v"] = 1, ["items"] = items,
@@ -94,6 +93,7 @@ public sealed class FileSyncStore : ISyncStore
             // Writing to a temp file and then moving it over the data file means a crash mid-write
             // leaves the previous vault.bin intact rather than a truncated one.
             File.Move(tmp, DataFile, overwrite: true);
+            _pending = false;
         }
     }
 

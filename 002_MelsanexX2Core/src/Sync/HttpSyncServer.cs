@@ -178,9 +178,12 @@ public sealed class HttpSyncServer : ISyncServer
         // stream off, so copy it to a memory stream first, which also
         // lets the caller seek.
         var ms = new MemoryStream();
-        var rs = await res.Content.ReadAsStreamAsync(ct);
-        await rs.CopyToAsync(ms, ct);
-        res.Dispose();
+        try
+        {
+            var rs = await res.Content.ReadAsStreamAsync(ct);
+            await rs.CopyToAsync(ms, ct);
+        }
+        finally { res.Dispose(); }
         // The copy leaves the position at the end, so it is rewound for the caller to read from
         // the start.
         ms.Position = 0;

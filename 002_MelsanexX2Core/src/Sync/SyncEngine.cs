@@ -66,7 +66,8 @@ public sealed class SyncEngine
       state.KnownItems.TryGetValue(id, out var known);
       // Skipping by seq is what makes a repeated pull or a re-queued waiting item harmless: an
       // item is applied at most once per server sequence number.
-      if (known != null && known.Seq >= seq) continue;             // already have it
+      // A file that a cut run left undownloaded is fetched when its page comes again.
+      if (known != null && known.Seq >= seq) { foreach (var f in rec.Files()) if (!store.HasFile(f)) pending.Add(f); continue; }
       recordsNow.TryGetValue(id, out var mine);
       // A local change means our current hash differs from the hash last synced; null vs null
       // (never seen, not present) counts as unchanged, and so does a local record that already
@@ -119,6 +120,12 @@ public sealed class SyncEngine
         else { store.Remove(known.Kind, known.RecordId); pulled++; known.Seq = seq; known.Hash = null; }
       }
     }
+
+    // What was applied is kept with the cursor as it was, so a run cut from here on applies
+    // nothing twice and pulls the same pages again for their files. The run goes on with its own
+    // copy, so the saved state is not changed under a save of the store's.
+    store.SaveState(state);
+    state = store.LoadState();
 
     // 3. pull the file blobs (E2E-decrypted into the vault's own store)
     foreach (var fileId in pending)

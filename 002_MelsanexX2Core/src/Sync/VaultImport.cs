@@ -52,9 +52,10 @@ public static class VaultImport
         foreach (var ribbon in from.Ribbons)
         {
             // With no name match the tuple is default, its Id is null, and a new ribbon is created
-            // instead.
+            // instead; it is listed too, so a later ribbon of the same name in the backup joins it.
             var match = existingRibbons.FirstOrDefault(x => string.Equals(x.Name, ribbon.Name.Trim(), StringComparison.OrdinalIgnoreCase));
             ribbonMap[ribbon.Id] = match.Id ?? edits.CreateRibbon(ribbon.Name, ribbon.Color);
+            if (match.Id == null) existingRibbons.Add((ribbonMap[ribbon.Id], ribbon.Name.Trim()));
         }
 
         foreach (var name in from.MediaNames)

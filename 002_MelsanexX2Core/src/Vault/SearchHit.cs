@@ -9,7 +9,7 @@ namespace Melsanex.X2.Core.Vault;
 public sealed record SearchHit(
     Note Note,
     IReadOnlyList<Book> Path,
-    string Where,                // label: "Title", "Hidden password", "Note" or "In <book>"
+    string Where,                // label: "Title", "Locked", "Hidden password", "Note" or "In <book>"
     string Snippet,
     int MatchStart,
     int MatchLength);

@@ -106,9 +106,11 @@ public sealed class VaultIndex
 
     /// <summary>
     /// Case-insensitive substring search across titles, note content and the
-    /// names of the books a note sits in.
+    /// names of the books a note sits in. A note inside a locked book, or a book
+    /// nested in one, shows nothing of its text unless every such book is in
+    /// <paramref name="unlocked"/>.
     /// </summary>
-    public IReadOnlyList<SearchHit> Search(string query, int limit = 200)
+    public IReadOnlyList<SearchHit> Search(string query, int limit = 200, IReadOnlySet<long>? unlocked = null)
     {
         var q = query.Trim();
         if (q.Length == 0) return Array.Empty<SearchHit>();
@@ -118,11 +120,13 @@ public sealed class VaultIndex
         {
             var path = PathTo(n.BookId);
 
-            // A title hit wins, so each note gives at most one hit.
-            var title = n.Title.IndexOf(q, StringComparison.CurrentCultureIgnoreCase);
+            // A title hit wins, so each note gives at most one hit. The title is searched and shown
+            // with its hidden passwords masked, the same as the text.
+            var title = NoteHtml.WithoutMarks(n.Title).IndexOf(q, StringComparison.CurrentCultureIgnoreCase);
             if (title >= 0)
             {
-                hits.Add(new SearchHit(n, path, "Title", n.Title, title, q.Length));
+                var (shown, at) = Masked(n.Title, title);
+                hits.Add(new SearchHit(n, path, "Title", shown, IsInSecret(n.Title, title, q.Length) ? -1 : at, q.Length));
                 if (hits.Count >= limit) break;
                 continue;
             }
@@ -133,8 +137,11 @@ public sealed class VaultIndex
             var body = PlainOf(n).IndexOf(q, StringComparison.CurrentCultureIgnoreCase);
             if (body >= 0)
             {
-                // A hit inside a password span is reported without a snippet or position.
-                if (IsInSecret(storedPlain, body, q.Length))
+                // A hit inside a locked book, or inside a password span, is reported without a
+                // snippet or position.
+                if (path.Any(b => b.Locked && unlocked?.Contains(b.Id) != true))
+                    hits.Add(new SearchHit(n, path, "Locked", "••••••", -1, 0));
+                else if (IsInSecret(storedPlain, body, q.Length))
                 {
                     // never reveal what's under the key, even by accident
                     hits.Add(new SearchHit(n, path, "Hidden password", "••••••", -1, 0));
@@ -152,7 +159,7 @@ public sealed class VaultIndex
             // The book-name check runs only when neither the title nor the text matched, and it
             // reports the first matching book counted from the root.
             var book = path.FirstOrDefault(b => b.Name.Contains(q, StringComparison.CurrentCultureIgnoreCase));
-            if (book is not null) hits.Add(new SearchHit(n, path, $"In {book.Name}", n.Title, -1, 0));
+            if (book is not null) hits.Add(new SearchHit(n, path, $"In {book.Name}", NoteHtml.HideSecrets(n.Title), -1, 0));
             if (hits.Count >= limit) break;
         }
         return hits;
