@@ -33,10 +33,10 @@ public sealed class CardGrid : Microsoft.UI.Xaml.Controls.Panel
             // rows, so an empty panel measures 0 high.
             if (i % cols == cols - 1 || i == Children.Count - 1) { height += rowH + (height > 0 ? Spacing : 0); rowH = 0; }
         }
-        // With unlimited width the panel reports three MinItemWidth cells and leaves out the gaps
-        // between them.
+        // With unlimited width the panel reports three MinItemWidth cells and the gaps between
+        // them, so arrange finds the same three columns.
         return new global::Windows.Foundation.Size(
-            double.IsInfinity(available.Width) ? cellW * cols : available.Width, height);
+            double.IsInfinity(available.Width) ? cellW * cols + Spacing * (cols - 1) : available.Width, height);
     }
 
     protected override global::Windows.Foundation.Size ArrangeOverride(global::Windows.Foundation.Size final)

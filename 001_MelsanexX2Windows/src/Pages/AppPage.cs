@@ -417,7 +417,7 @@ public sealed partial class AppPage
         await FlushAsync();
         // Characters Windows refuses in file names become spaces and trailing dots are dropped;
         // the suggestion is cut to 80 characters, or "X2" when nothing is left.
-        var safe = Regex.Replace(name, "[\\/:*?\"<>|\0-\u001F]", " ").Trim().TrimEnd('.');
+        var safe = Regex.Replace(name, "[\\\\/:*?\"<>|\0-\u001F]", " ").Trim().TrimEnd('.');
         var picker = new FileSavePicker
         {
             SuggestedFileName = safe.Length > 0 ? (safe.Length > 80 ? safe[..80] : safe) : "X2",
@@ -544,8 +544,8 @@ public sealed partial class AppPage
                 var folder = string.Join("/", path.Select(x => SafeFileName(x.Name) is { Length: > 0 } f ? f : "Book"));
                 foreach (var note in index.NotesIn(b.Id))
                 {
-                    var title = SafeFileName(note.Title) is { Length: > 0 } t ? t : "Untitled";
-                    string full = (note.Title.Trim().Length > 0 ? note.Title : "Untitled") + "\n\n"
+                    var title = SafeFileName(NoteHtml.HideSecrets(note.Title)) is { Length: > 0 } t ? t : "Untitled";
+                    string full = (note.Title.Trim().Length > 0 ? NoteHtml.HideSecrets(note.Title) : "Untitled") + "\n\n"
                                 + NoteHtml.HideSecrets(NoteWriter.Plain(note.Content)) + "\n";
                     await using (var w = new StreamWriter(zip.CreateEntry(unique(folder + "/" + title + ".txt")).Open()))
                         await w.WriteAsync(full);

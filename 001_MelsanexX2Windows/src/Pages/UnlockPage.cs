@@ -35,6 +35,8 @@ public static class UnlockPage
 
         async Task UnlockAsync()
         {
+            // Hit tests are off while an unlock runs, but keys still come: a second Enter is ignored.
+            if (!col.IsHitTestVisible) return;
             // An empty password is rejected here, before anything is disabled or any work starts.
             if (password.Password.Length == 0)
             {

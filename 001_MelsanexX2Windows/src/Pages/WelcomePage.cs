@@ -32,8 +32,9 @@ public static class WelcomePage
             ring.IsActive = on;
             ring.Visibility = on ? Visibility.Visible : Visibility.Collapsed;
             status.Text = text;
-            // Starting new work hides any earlier error so the old message doesn't linger.
-            if (on) problem.IsOpen = false;
+            // Starting new work hides any earlier error and its title so the old message doesn't
+            // linger.
+            if (on) { problem.IsOpen = false; problem.Title = "Sign-in didn't finish"; }
         }
 
         void Failed(string message)
@@ -102,8 +103,7 @@ public static class WelcomePage
 
                     if (list.Count == 0)
                     {
-                        // The title is replaced and never set back, so later errors on this page
-                        // also show this title.
+                        // The title is set back when new work starts.
                         problem.Title = "No backups found";
                         Failed("Signed in as " + (drive.Email ?? "your Google account") +
                                ", but X2 found no backups there. On your phone open X2, Settings, Backup and restore, " +

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Win32;
 using Velopack;
@@ -19,7 +20,7 @@ namespace Melsanex.X2.Windows.Services
 
         static UpdateManager? _mgr;
         static UpdateInfo? _ready;
-        static bool _busy;
+        static int _busy;
         static DateTimeOffset _lastCheck;
 
         /// <summary>Raised with the version once an update is downloaded and waiting for a restart.</summary>
@@ -53,10 +54,9 @@ namespace Melsanex.X2.Windows.Services
             if (mgr is null || !CanUpdate)
                 return "This copy of X2 can't update itself. Install X2 from downloads.example/x2 to get updates.";
             if (_ready is not null) return "X2 " + ReadyVersion + " is ready. Restart X2 to update.";
-            // _busy is a plain field checked and set without a lock, so two simultaneous callers
-            // can both get past this test.
-            if (_busy) return "Checking…";
-            _busy = true;
+            // _busy is checked and set in one step, so of two simultaneous callers only one gets
+            // past this test.
+            if (Interlocked.Exchange(ref _busy, 1) == 1) return "Checking…";
             try
             {
                 var info = await mgr.CheckForUpdatesAsync().ConfigureAwait(false);
@@ -74,7 +74,7 @@ namespace Melsanex.X2.Windows.Services
                 return "X2 " + ReadyVersion + " is ready. Restart X2 to update.";
             }
             catch (Exception e) { Log.Error("Update check", e); return "Couldn't check for updates. Check the internet and try again."; }
-            finally { _busy = false; }
+            finally { Volatile.Write(ref _busy, 0); }
         }
 
         /// <summary>Apply the downloaded update and start X2 again.</summary>
