@@ -1,4 +1,4 @@
 namespace Melsanex.X2.Core.Notes;
 
-/// <summary>附件</summary>
+/// <summary>A file attached to a note.</summary>
 public sealed record Attached(string Name, string Title, long Size);

@@ -1,9 +1,9 @@
 namespace Melsanex.X2.Core.Notes;
 
-/// <summary>标注框调色板（9 种）：键 / 名称 / 底色 / 暗色底色</summary>
+/// <summary>The callout box palette (9 colours): key / name / background / dark background.</summary>
 public static class CalloutColors
 {
-    /// <summary>新创建的框或解析失败时用的颜色</summary>
+    /// <summary>The colour of a newly made box, and of one whose colour can't be read.</summary>
     public const string Default = "blue";
 
     /// <summary>
@@ -28,7 +28,7 @@ public static class CalloutColors
     /// </summary>
     public static readonly IReadOnlySet<string> Keys = All.Select(c => c.Key).ToHashSet();
 
-    /// <summary>颜色键 → ARGB。未知键按蓝色</summary>
+    /// <summary>Colour key → ARGB. An unknown key reads as blue.</summary>
     public static uint Back(string key, bool dark)
     {
         // A missing key yields a default tuple whose Key is null, which is how the blue fallback

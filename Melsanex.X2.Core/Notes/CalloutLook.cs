@@ -2,7 +2,7 @@ using System.Text.RegularExpressions;
 
 namespace Melsanex.X2.Core.Notes;
 
-/// <summary>标注框外观</summary>
+/// <summary>How a callout box looks.</summary>
 public sealed partial record CalloutLook(string Icon = "💡", string Color = "blue", bool Start = false)
 {
     [GeneratedRegex("data-i\\s*=\\s*\"([^\"]*)\"", RegexOptions.Compiled)] private static partial Regex Icon_();
@@ -13,10 +13,10 @@ public sealed partial record CalloutLook(string Icon = "💡", string Color = "b
 
     private static readonly Regex ColorAttr = Color_();
 
-    /// <summary>是否与另一段属于同一个框（颜色与图标一致）</summary>
+    /// <summary>Whether this line belongs to the same box as another (same colour and icon).</summary>
     public bool SameBox(CalloutLook other) => Icon == other.Icon && Color == other.Color;
 
-    /// <summary>从 data-i / data-c / data-n 属性里恢复（历史数据用默认）</summary>
+    /// <summary>Read back from the data-i / data-c / data-n attributes (older data takes the defaults).</summary>
     public static CalloutLook Parse(string attrs)
     {
         string? icon = IconAttr.Match(attrs) is { Success: true } im ? NoteHtml.Decode(im.Groups[1].Value) : null;

@@ -1,6 +1,6 @@
 namespace Melsanex.X2.Core.Notes;
 
-/// <summary>文字的行内格式</summary>
+/// <summary>A text run's inline format.</summary>
 public sealed record Fmt(
   InlineStyle? Inline = default,
   long? NoteId = default,

@@ -3,14 +3,14 @@ using System.Text.RegularExpressions;
 
 namespace Melsanex.X2.Core.Notes;
 
-/// <summary>图片配图设置</summary>
+/// <summary>How a picture is laid out in a note.</summary>
 public sealed partial record ImageLayout(float Width = 1f, float X = .5f, float Rotation = 0f)
 {
     [GeneratedRegex("data-([wxr])\\s*=\\s*\"([^\"]*)\"", RegexOptions.Compiled)] private static partial Regex Attr();
 
     private static readonly Regex Attr_ = Attr();
 
-    /// <summary>从 data-w / data-x / data-r 属性中恢复</summary>
+    /// <summary>Read back from the data-w / data-x / data-r attributes.</summary>
     public static ImageLayout Parse(string attrs)
     {
         var l = new ImageLayout(1f, .5f, 0f);

@@ -2,7 +2,7 @@ using System.Text;
 
 namespace Melsanex.X2.Core.Notes;
 
-/// <summary>笔记 1 行</summary>
+/// <summary>One line of a note.</summary>
 public sealed class Para(BlockType type, TextAlign align = TextAlign.Left)
 {
     public BlockType Type { get; internal set; } = type;
@@ -18,32 +18,32 @@ public sealed class Para(BlockType type, TextAlign align = TextAlign.Left)
     /// </summary>
     public List<StyleRange> Styles { get; } = [];
 
-    /// <summary>Image（图片 块）= 存储用的数据地址 </summary>
+    /// <summary>A picture line: the name the picture is stored under.</summary>
     public string? Image { get; internal set; }
 
-    /// <summary>图片块：配图时的版面（宽度 / 左右位置（0 左 ー 1 右）/ 旋转（0-360 度））。</summary>
+    /// <summary>A picture line's layout: width, place across (0 left to 1 right) and rotation (0 to 360 degrees).</summary>
     public ImageLayout ImageLayout { get; internal set; } = new();
 
-    /// <summary>Divider 线 行</summary>
+    /// <summary>A divider line.</summary>
     public bool Divider { get; internal set; }
 
-    /// <summary>File 附件 行</summary>
+    /// <summary>A line holding an attached file.</summary>
     public Attached? File { get; internal set; }
 
-    /// <summary>表格块的单元格数据</summary>
+    /// <summary>A table line's cells.</summary>
     public TableData? Table { get; internal set; }
 
-    /// <summary>背景颜色（可以 null）</summary>
+    /// <summary>The line's background colour, or null.</summary>
     public int? Back { get; internal set; }
 
-    /// <summary>目录 行</summary>
+    /// <summary>A table of contents line.</summary>
     public bool Toc { get; internal set; }
 
-    // 标注框外观（仅 Callout）
+    // The callout box's look (Callout lines only)
 
-    /// <summary>1 图标（emoji·可以编辑）+ 2 颜色（左侧竖条）</summary>
+    /// <summary>Its icon (an emoji, which can be edited) and its colour (the bar down the left).</summary>
     public CalloutLook? Callout { get; internal set; }
 
-    /// <summary>是没有附着写入字体的积木（图片、线、附件、表格、目录）</summary>
+    /// <summary>An object line, which holds no written text: a picture, divider, file, table or table of contents.</summary>
     public bool IsObject => Image is not null || Divider || File is not null || Table is not null || Toc;
 }

@@ -1,14 +1,14 @@
 namespace Melsanex.X2.Core.Notes;
 
-/// <summary>连续同样式区间（半开）</summary>
+/// <summary>A run of text in one format (half-open).</summary>
 public sealed class StyleRange(Fmt fmt, int start, int end)
 {
-    /// <summary>格式</summary>
+    /// <summary>The format.</summary>
     public Fmt Fmt { get; } = fmt;
 
-    /// <summary>开始位置</summary>
+    /// <summary>Where the run starts.</summary>
     public int Start { get; } = start;
 
-    /// <summary>结束位置</summary>
+    /// <summary>Where the run ends.</summary>
     public int End { get; internal set; } = end;
 }

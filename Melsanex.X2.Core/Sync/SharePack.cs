@@ -6,14 +6,14 @@ using Melsanex.X2.Core.Vault;
 
 namespace Melsanex.X2.Core.Sync;
 
-/// <summary>share 파일(.x2share) — 책/노트 "건네주기" 봉투. x2-backup.json + media/ 를 담은 zip.</summary>
+/// <summary>A shared file (.x2share): the envelope a book or a note is handed over in. A zip holding x2-backup.json and media/.</summary>
 public static class SharePack
 {
     public const string Extension = ".x2share";
 
-    public sealed record Info(string Kind, string Name);   // Kind: book|note  /  Name: 받는 쪽에 보여줄 이름
+    public sealed record Info(string Kind, string Name);   // Kind: book|note  /  Name: the name the receiver is shown
 
-    /// <summary>백업 JSON에서 share 를 뽑는다. share 없으면(전체 백업) null.</summary>
+    /// <summary>The share in a backup's JSON, or null when there is none (a whole backup).</summary>
     public static Info? Read(JsonObject backupJson)
     {
         // A share is recognised only by a "share" object whose kind is exactly "book" or "note".
@@ -25,7 +25,7 @@ public static class SharePack
             // A missing or non-string name becomes an empty string rather than failing the read.
             return new Info(kindStr, share["name"] is JsonValue nameVal && nameVal.TryGetValue(out string? n) ? n : "");
         }
-        return null; // JSON null 값(share 없음) 또는 잘못된 kind → 전체 백업으로 간주
+        return null; // a JSON null (no share) or an unknown kind: taken as a whole backup
     }
 
     public static bool IsShare(string file)
@@ -45,9 +45,9 @@ public static class SharePack
     }
 
     /// <summary>
-    /// 콘텐츠 묶음(책/노트)만 zip 으로 쌓는다. kind=book 이면 책 서브트리, kind=all 이면 최상위 책 전부, kind=note 면 단건.
-    /// 노트가 참조하는 리본도 같이 넣는다.
-    /// <paramref name="openFile"/> = 미디어 파일 이름 → 바이트.
+    /// Packs only the content (books and notes) into a zip: kind=book a book with the books under it, kind=all every
+    /// top-level book, kind=note the one note. The ribbons the notes carry go in too.
+    /// <paramref name="openFile"/> = media file name → bytes.
     /// </summary>
     public static int Write(
         VaultIndex index, string kind, long id,
@@ -64,13 +64,13 @@ public static class SharePack
                 ?? throw new ArgumentException("That note isn't here.");
             // The note's own book goes in as a root with no parent, so it is the note's only
             // container on the receiving side.
-            books.Add(parentBook with { ParentId = null });  // 받는 쪽에서 home으로
+            books.Add(parentBook with { ParentId = null });  // at home on the receiving side
             notes.Add(n);
             shareName = n.Title.Trim().Length > 0 ? n.Title.Trim() : "Untitled";
         }
         else
         {
-            // "all" = 가상 컨테이너 — 서브트리는 최상위 책들.
+            // "all" is no book of its own: its subtrees are the top-level books.
             var roots = kind == "all"
                 ? index.HomeBooks(true)
                 : [index.BookById(id) ?? throw new ArgumentException("That book isn't here.")];
@@ -90,7 +90,7 @@ public static class SharePack
             }
         }
 
-        // 선택에 든 노트가 참조하는 리본
+        // The ribbons the chosen notes carry
         var refed = new Dictionary<long, Backup.Ribbon>();
         var nr = new JsonArray();
         foreach (var n in notes)
@@ -102,7 +102,7 @@ public static class SharePack
                 nr.Add(new JsonArray { n.Id, r.Id });
             }
 
-        // 선택된 것이 참조하는 미디어 파일 이름 — 관련 미디어만 보냄
+        // The media file names the chosen books and notes refer to: only that media goes in
         var fileNames = new HashSet<string>(StringComparer.Ordinal);
         foreach (var b in books)
             if (b.Banner is { } banner) fileNames.Add(banner);
@@ -131,7 +131,7 @@ public static class SharePack
                 ["sortOrder"] = r.SortOrder, ["createdAt"] = r.CreatedAt,
             }).ToArray()),
             ["noteRibbons"] = nr,
-            ["settings"] = new JsonObject(),  // share엔 설정 안 싣는다 — 받는 쪽 설정을 건드리지 않음
+            ["settings"] = new JsonObject(),  // no settings go in, so the receiver's settings are left alone
         };
 
         // leaveOpen keeps the caller's stream usable after the zip is finished. The zip's central
@@ -148,7 +148,7 @@ public static class SharePack
                 if (!VaultSnapshot.IsSafeName(name)) continue;
                 var bytes = openFile(name);
                 if (bytes == null) continue;
-                // Store(비압축) — 이미지/오디오는 이미 압축돼 있어 Deflate 는 시간만 먹고 크기는 그대로.
+                // Stored, not compressed: pictures and sound are compressed already, so Deflate would only cost time.
                 using var entry = zip.CreateEntry("media/" + name, CompressionLevel.NoCompression).Open();
                 entry.Write(bytes);
             }

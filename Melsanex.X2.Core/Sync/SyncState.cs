@@ -5,29 +5,29 @@ using System.Text.Json.Serialization;
 namespace Melsanex.X2.Core.Sync;
 
 /// <summary>
-/// 跟上一次同步對到哪的狀態,存成一份小 JSON 檔。
+/// How far the last sync got, kept as a small JSON file.
 ///
-/// <see cref="Waiting.Body"/> 是 <c>byte[]</c>,<see cref="System.Text.Json"/> 直接轉成 base64 字串。
+/// <see cref="Waiting.Body"/> is a <c>byte[]</c>, which <see cref="System.Text.Json"/> writes as a base64 string.
 /// </summary>
 public sealed class SyncState
 {
-    /// <summary>上次拉到幾號(之後只拿號碼比這個大的)。</summary>
+    /// <summary>The last sequence number pulled (later pulls take only higher ones).</summary>
     [JsonPropertyName("cursor")]
     public long Cursor { get; set; }
 
-    /// <summary>每筆「已知的東西」 → 號碼與校驗。</summary>
+    /// <summary>Each known item → its sequence number and hash.</summary>
     [JsonPropertyName("known")]
     public Dictionary<string, Known> KnownItems { get; set; } = new();
 
-    /// <summary>已經傳過的檔案有哪些(不必每次都再問一遍)。</summary>
+    /// <summary>The files already uploaded (so the server need not be asked every time).</summary>
     [JsonPropertyName("uploaded")]
     public HashSet<string> Uploaded { get; set; } = new();
 
-    /// <summary>送出去還在等確認的那一批。</summary>
+    /// <summary>Pulled items that couldn't be applied yet, tried again on the next run.</summary>
     [JsonPropertyName("waiting")]
     public List<Waiting> WaitingItems { get; set; } = new();
 
-    /// <summary>一筆「已知的東西」:號碼、種類、記錄 id 與校驗。</summary>
+    /// <summary>One known item: its sequence number, kind, record id and hash.</summary>
     public sealed class Known
     {
         /// <summary>
@@ -49,19 +49,19 @@ public sealed class SyncState
         public string? Hash { get; set; }
     }
 
-    /// <summary>送出去還在等確認的一筆。</summary>
+    /// <summary>One pulled item waiting to be applied.</summary>
     public sealed class Waiting
     {
         [JsonPropertyName("id")]
         public string Id { get; set; } = "";
 
         /// <summary>
-        /// Sequence number attached to the batch when it was sent.
+        /// The item's sequence number on the server, as it was pulled.
         /// </summary>
         [JsonPropertyName("seq")]
         public long Seq { get; set; }
 
-        /// <summary>整包內容的 bytes;序列化時是 base64 字串。</summary>
+        /// <summary>The sealed body's bytes; a base64 string when serialised.</summary>
         [JsonPropertyName("body")]
         public byte[]? Body { get; set; }
     }

@@ -1,6 +1,6 @@
 namespace Melsanex.X2.Core.Sync;
 
-/// <summary>一次同步的結果,給畫面上的面板看的那幾個數</summary>
+/// <summary>What one sync did: the figures the screen shows.</summary>
 public sealed record SyncSummary(
     int Pulled,
     int Pushed,

@@ -5,10 +5,10 @@ using Melsanex.X2.Core.Notes;
 
 namespace Melsanex.X2.Core.Sync;
 
-/// <summary>把一份備份裡的本子、筆記、標籤與媒體檔併進同步存放區。</summary>
+/// <summary>Merges a backup's books, notes, ribbons and media files into the sync store.</summary>
 public static class VaultImport
 {
-    /// <summary>匯入了幾本、幾篇,以及第一本新放在最上層的本子。</summary>
+    /// <summary>How many books and notes came in, and the first new book placed at the top level.</summary>
     public sealed record Result(int Books, int Notes, long? FirstBook);
 
     /// <summary>The note id in a link to a note, <c>&lt;a data-note="…"&gt;</c>.</summary>
@@ -20,7 +20,7 @@ public static class VaultImport
     /// </summary>
     public static Result Import(FileSyncStore store, VaultEdits edits, VaultSnapshot from, Func<long>? clock = null, long? into = null)
     {
-        // 指定的目標本子不在或已刪掉時,改放最上層
+        // A target book that is missing or deleted gives way to the top level
         if (into is long target)
         {
             var existing = store.Get("book", target);
@@ -39,7 +39,7 @@ public static class VaultImport
         // finds the key.
         var notes = from.Notes.Where(n => !n.DeletedAt.HasValue && liveIds.Contains(n.BookId)).ToList();
 
-        // 名稱相同(不分大小寫)的標籤沿用既有的,其餘新建
+        // A ribbon named like one already here (ignoring case) is that one; the others are created
         var existingRibbons = store.Records()
             .Where(r => r.Kind == "ribbon")
             .Select(r => r.Data)
@@ -83,7 +83,7 @@ public static class VaultImport
 
         if (share?.Kind == "note")
         {
-            // 分享來的單篇筆記:全部放進指定本子或首頁本子
+            // A shared note: it all goes into the target book or the home book
             noteTarget = into ?? edits.HomeBookId();
         }
         else
@@ -96,7 +96,7 @@ public static class VaultImport
                 .DefaultIfEmpty(-1)
                 .Max() + 1;
 
-            // 備份裡的首頁本子併進這邊的首頁本子
+            // The backup's home books merge into this vault's home book
             var homes = books
                 .Where(b => !b.ParentId.HasValue && b.Icon == "x2-home" && !b.Hidden)
                 .Select(b => b.Id)
