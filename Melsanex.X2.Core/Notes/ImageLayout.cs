@@ -6,15 +6,13 @@ namespace Melsanex.X2.Core.Notes;
 /// <summary>How a picture is laid out in a note.</summary>
 public sealed partial record ImageLayout(float Width = 1f, float X = .5f, float Rotation = 0f)
 {
-    [GeneratedRegex("data-([wxr])\\s*=\\s*\"([^\"]*)\"", RegexOptions.Compiled)] private static partial Regex Attr();
-
-    private static readonly Regex Attr_ = Attr();
+    [GeneratedRegex("data-([wxr])\\s*=\\s*\"([^\"]*)\"")] private static partial Regex Attr();
 
     /// <summary>Read back from the data-w / data-x / data-r attributes.</summary>
     public static ImageLayout Parse(string attrs)
     {
         var l = new ImageLayout(1f, .5f, 0f);
-        foreach (Match m in Attr_.Matches(attrs))
+        foreach (Match m in Attr().Matches(attrs))
         {
             // Values that fail invariant-culture parsing are skipped, so a bad attribute keeps the
             // default or any earlier value for that key.
