@@ -29,7 +29,7 @@ public static partial class NoteHtml
         var paras = new List<Para>();
         var lists = new Stack<BlockType>();
         Para? open = null;
-        var explicit_ = false;   // opened by its own tag (h1, p, li…), not by loose text or a div
+        var ownTag = false;      // opened by its own tag (h1, p, li…), not by loose text or a div
         var inner = new StringBuilder();
         var nestedP = 0;         // <p> tags inside an empty quote or list item, read as that block
 
@@ -38,7 +38,7 @@ public static partial class NoteHtml
             if (open is null) return;
             var (text, styles) = ParseInline(TrailingBr().Replace(inner.ToString(), ""));
             // A loose line that holds nothing but white space is layout, not a line of the note.
-            if (explicit_ || text.Trim().Length > 0)
+            if (ownTag || text.Trim().Length > 0)
             {
                 open.Builder.Append(text);
                 open.Styles.AddRange(styles);
@@ -48,7 +48,7 @@ public static partial class NoteHtml
             inner.Clear();
         }
 
-        void Start(Para p, bool own) { Close(); open = p; explicit_ = own; }
+        void Start(Para p, bool own) { Close(); open = p; ownTag = own; }
 
         var pos = 0;
         while (pos < html.Length)
@@ -72,7 +72,7 @@ public static partial class NoteHtml
                 case "h1" or "h2" or "h3" or "h4" or "h5" or "h6" or "p" or "blockquote" or "li":
                     // A browser may wrap a quote's or a list item's text in a p of its own.
                     if (name == "p" && close && nestedP > 0) { nestedP--; break; }
-                    if (name == "p" && !close && Attr(attrs, "class") is null && explicit_
+                    if (name == "p" && !close && Attr(attrs, "class") is null && ownTag
                         && open is { Type: BlockType.Quote or BlockType.Bullet or BlockType.Number } && inner.ToString().Trim().Length == 0)
                     { nestedP++; break; }
                     if (close) { if (open is not null) Close(); break; }
@@ -80,19 +80,19 @@ public static partial class NoteHtml
                     break;
                 case "ul" or "ol":
                     // A browser puts a list made on a line inside that line's p, which is then only a wrapper.
-                    if (!close && open is { Type: BlockType.Body } && explicit_ && inner.ToString().Trim().Length == 0) { open = null; inner.Clear(); }
+                    if (!close && open is { Type: BlockType.Body } && ownTag && inner.ToString().Trim().Length == 0) { open = null; inner.Clear(); }
                     Close();
                     if (!close) lists.Push(name == "ol" ? BlockType.Number : BlockType.Bullet);
                     else if (lists.Count > 0) lists.Pop();
                     break;
                 case "div":
                     // Inside a block of its own a div is only a wrapper; loose, it is a line.
-                    if (open is not null && explicit_) break;
+                    if (open is not null && ownTag) break;
                     Close();
                     if (!close) Start(new Para(BlockType.Body), false);
                     break;
                 case "br":
-                    if (open is not null && explicit_) { inner.Append(m.Value); break; }
+                    if (open is not null && ownTag) { inner.Append(m.Value); break; }
                     // A loose br ends the line; one with nothing before it is an empty line.
                     if (open is not null && inner.ToString().Trim().Length > 0) Close();
                     else { open = null; inner.Clear(); paras.Add(new Para(BlockType.Body)); }

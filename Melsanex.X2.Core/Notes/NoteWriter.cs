@@ -21,10 +21,10 @@ public static class NoteWriter
 
     public static string ToHtml(IReadOnlyList<Para> paras)
     {
-        var out_ = new StringBuilder();
+        var sb = new StringBuilder();
         BlockType? openList = null;
-        void CloseList() { if (openList == BlockType.Bullet) out_.Append("</ul>");
-            else if (openList == BlockType.Number) out_.Append("</ol>"); openList = null; }
+        void CloseList() { if (openList == BlockType.Bullet) sb.Append("</ul>");
+            else if (openList == BlockType.Number) sb.Append("</ol>"); openList = null; }
 
         foreach (var p in paras)
         {
@@ -33,11 +33,11 @@ public static class NoteWriter
                 // Objects are never placed inside a list, so any open list is closed before the
                 // object is written.
                 CloseList();
-                if (p.Image is { } src) out_.Append("<img src=\"").Append(NoteHtml.Escape(src)).Append('"').Append(ImageAttrs(p.ImageLayout)).Append('>');
-                else if (p.Divider) out_.Append("<hr>");
-                else if (p.File is { } f) out_.Append(FileTag(f));
-                else if (p.Table is { } t) out_.Append(TableHtml(t));
-                else if (p.Toc) out_.Append("<nav class=\"toc\"></nav>");
+                if (p.Image is { } src) sb.Append("<img src=\"").Append(NoteHtml.Escape(src)).Append('"').Append(ImageAttrs(p.ImageLayout)).Append('>');
+                else if (p.Divider) sb.Append("<hr>");
+                else if (p.File is { } f) sb.Append(FileTag(f));
+                else if (p.Table is { } t) sb.Append(TableHtml(t));
+                else if (p.Toc) sb.Append("<nav class=\"toc\"></nav>");
                 continue;
             }
             if (p.Type is BlockType.Bullet or BlockType.Number)
@@ -45,17 +45,17 @@ public static class NoteWriter
                 // Consecutive items of the same list type share one container. A switch between
                 // bullet and numbered items closes the open list and opens the other kind.
                 if (openList != p.Type) { CloseList();
-                    out_.Append(p.Type == BlockType.Bullet ? "<ul>" : "<ol>"); openList = p.Type; }
+                    sb.Append(p.Type == BlockType.Bullet ? "<ul>" : "<ol>"); openList = p.Type; }
             }
             else CloseList();
-            out_.Append(OpenTag(p.Type, p.Align, p.Callout, p.Back));
-            AppendInline(p.Text, p.Styles, out_, true);
-            out_.Append(CloseTag(p.Type));
+            sb.Append(OpenTag(p.Type, p.Align, p.Callout, p.Back));
+            AppendInline(p.Text, p.Styles, sb, true);
+            sb.Append(CloseTag(p.Type));
         }
         // A list still open when the paragraphs run out is closed here, which keeps the output
         // balanced.
         CloseList();
-        return out_.ToString();
+        return sb.ToString();
     }
 
     /// <summary>Plain-text projection (one line per object; a line's secret
@@ -92,7 +92,7 @@ public static class NoteWriter
             BlockType.Small => $"<p class=\"small\"{a}>", BlockType.Quote => $"<blockquote{a}>",
             BlockType.Check => $"<p class=\"check\"{a}>", BlockType.Checked => $"<p class=\"check done\"{a}>",
             BlockType.Bullet or BlockType.Number => $"<li{a}>",
-            BlockType.Callout => $"<p class=\"callout\"{CalloutAttrs(look ?? new("💡", "blue", false))}{a}>", _ => $"<p{a}>" };
+            BlockType.Callout => $"<p class=\"callout\"{CalloutAttrs(look ?? new("💡", CalloutColors.Default, false))}{a}>", _ => $"<p{a}>" };
     }
 
     public static string CloseTag(BlockType type) => type switch { BlockType.Title => "</h1>", BlockType.H1 => "</h2>", BlockType.H2 => "</h3>",
@@ -137,42 +137,42 @@ public static class NoteWriter
     /// <summary>Split text at all style-boundary offsets (+ an optional
     /// note-link layer), emit each segment's tag stack in a fixed
     /// precedence.</summary>
-    public static void AppendInline(string text, IReadOnlyList<StyleRange> styles, StringBuilder out_, bool links)
+    public static void AppendInline(string text, IReadOnlyList<StyleRange> styles, StringBuilder sb, bool links)
     {
-        int x = text.Length;
-        if (x == 0) return;
+        int length = text.Length;
+        if (length == 0) return;
         var fmts = styles.Where(s => s.End > s.Start).ToList();
-        var ys = new SortedSet<int> { 0, x };
-        foreach (var s in fmts) { if (s.Start > 0 && s.Start < x) ys.Add(s.Start); if (s.End > 0 && s.End < x) ys.Add(s.End); }
+        var cuts = new SortedSet<int> { 0, length };
+        foreach (var s in fmts) { if (s.Start > 0 && s.Start < length) cuts.Add(s.Start); if (s.End > 0 && s.End < length) cuts.Add(s.End); }
         // Table cells, written with links off, keep line breaks as their own segments so that each
         // newline becomes a <br>. Body paragraphs leave the newline in the escaped text.
-        if (!links) for (int i = 0; i < x; i++) if (text[i] == '\n') { ys.Add(i); ys.Add(i + 1); }
-        var bounds = ys.ToList();
+        if (!links) for (int i = 0; i < length; i++) if (text[i] == '\n') { cuts.Add(i); cuts.Add(i + 1); }
+        var bounds = cuts.ToList();
         for (int i = 0; i + 1 < bounds.Count; i++)
         {
-            var y = bounds[i]; var end = bounds[i + 1];
+            var start = bounds[i]; var end = bounds[i + 1];
             // Object-replacement characters are dropped from the output. A segment made only of
             // them is skipped entirely, so it gets no empty tag pair.
-            var raw = text[y..end].Replace("\uFFFC", ""); if (raw.Length == 0) continue;
-            if (!links && raw == "\n") { out_.Append("<br>"); continue; }
+            var raw = text[start..end].Replace("\uFFFC", ""); if (raw.Length == 0) continue;
+            if (!links && raw == "\n") { sb.Append("<br>"); continue; }
             // A range covers a segment only if it spans the whole segment. Splitting at every
             // boundary keeps each segment either fully inside or fully outside each range.
-            var ft = fmts.Where(s => s.Start <= y && s.End >= end).Select(s => s.Fmt).ToList();
+            var covering = fmts.Where(s => s.Start <= start && s.End >= end).Select(s => s.Fmt).ToList();
             var close = new List<string>();
             // When ranges overlap on the same attribute, the last one in the list wins for link,
             // mark, color and size. For the inline styles below, the first match supplies the chip
             // attributes.
-            if (links && ft.LastOrDefault(f => f.NoteId is not null)?.NoteId is { } nid) { out_.Append($"<a data-note=\"{nid}\">"); close.Add("</a>"); }
-            if (ft.LastOrDefault(f => f.Mark is not null)?.Mark is { } mk) { out_.Append($"<mark style=\"background:{Hex(mk)}\">"); close.Add("</mark>"); }
-            if (ft.LastOrDefault(f => f.Color is not null)?.Color is { } cl) { out_.Append($"<span style=\"color:{Hex(cl)}\">"); close.Add("</span>"); }
-            if (ft.LastOrDefault(f => f.Size is not null)?.Size is { } sz) { out_.Append($"<span style=\"font-size:{sz}px\">"); close.Add("</span>"); }
+            if (links && covering.LastOrDefault(f => f.NoteId is not null)?.NoteId is { } nid) { sb.Append($"<a data-note=\"{nid}\">"); close.Add("</a>"); }
+            if (covering.LastOrDefault(f => f.Mark is not null)?.Mark is { } mk) { sb.Append($"<mark style=\"background:{Hex(mk)}\">"); close.Add("</mark>"); }
+            if (covering.LastOrDefault(f => f.Color is not null)?.Color is { } cl) { sb.Append($"<span style=\"color:{Hex(cl)}\">"); close.Add("</span>"); }
+            if (covering.LastOrDefault(f => f.Size is not null)?.Size is { } sz) { sb.Append($"<span style=\"font-size:{sz}px\">"); close.Add("</span>"); }
             foreach (var st in InlineOrder)
-                if (ft.FirstOrDefault(o => o.Inline == st) is { } run)
-                { out_.Append(st is InlineStyle.Secret or InlineStyle.Copy ? ChipOpenTag(run) : $"<{Tag(st)}>"); close.Add($"</{Tag(st)}>"); }
-            out_.Append(NoteHtml.Escape(raw));
+                if (covering.FirstOrDefault(o => o.Inline == st) is { } run)
+                { sb.Append(st is InlineStyle.Secret or InlineStyle.Copy ? ChipOpenTag(run) : $"<{Tag(st)}>"); close.Add($"</{Tag(st)}>"); }
+            sb.Append(NoteHtml.Escape(raw));
             // Tags close in the reverse order they opened, so each segment's tags nest properly.
             // The same order is reopened fresh for every segment.
-            for (int k = close.Count - 1; k >= 0; k--) out_.Append(close[k]);
+            for (int k = close.Count - 1; k >= 0; k--) sb.Append(close[k]);
         }
     }
 

@@ -138,11 +138,11 @@ public sealed record TableData(
             {
                 while (occupied.Contains((r, c))) c++;
                 var cs = ColspanAttr.Match(cell.Attrs);
-                var span = cs is { Success: true } && int.TryParse(cs.Groups[1].Value, out var span1)
-                    ? Math.Clamp(span1, 1, 30) : 1;
+                var span = cs is { Success: true } && int.TryParse(cs.Groups[1].Value, out var colspan)
+                    ? Math.Clamp(colspan, 1, 30) : 1;
                 var rs = RowspanAttr.Match(cell.Attrs);
-                var rspan = rs is { Success: true } && int.TryParse(rs.Groups[1].Value, out var rspan1)
-                    ? Math.Clamp(rspan1, 1, 200) : 1;
+                var rspan = rs is { Success: true } && int.TryParse(rs.Groups[1].Value, out var rowspan)
+                    ? Math.Clamp(rowspan, 1, 200) : 1;
                 spans.Add((r, c, cell, rspan, span));
                 for (var row = r; row < r + rspan; row++)
                     for (var col = c; col < c + span; col++)

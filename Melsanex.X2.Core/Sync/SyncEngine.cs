@@ -158,7 +158,7 @@ public sealed class SyncEngine
       if (known.Hash != null && !recordsNow.ContainsKey(id))
         ops.Add((new PushItem(id, known.Seq, true, null), null, 10 - SyncKinds.Order(known.Kind)));
     // Live records come first, parents before children, then deletions.
-    ops = ops.OrderBy(o => o.Item1.Deleted).ThenBy(o => o.Order).ToList();
+    ops = ops.OrderBy(o => o.Item.Deleted).ThenBy(o => o.Order).ToList();
 
     // each new file's blob goes up once, before the records that reference it
     foreach (var fileId in ops.Where(o => o.Record != null).SelectMany(o => o.Record.Files()).Distinct())
@@ -171,10 +171,10 @@ public sealed class SyncEngine
       {
         // seal off the wire first — nothing touches the server until the
         // whole blob has been encrypted to a buffer
-        var sealed_ = new MemoryStream();
-        keys.SealFile(blob, stream, sealed_);
-        sealed_.Position = 0;
-        await server.PutBlobAsync(blob, sealed_, ct);
+        var sealedBlob = new MemoryStream();
+        keys.SealFile(blob, stream, sealedBlob);
+        sealedBlob.Position = 0;
+        await server.PutBlobAsync(blob, sealedBlob, ct);
         blobsUp++;
       }
       state.Uploaded.Add(fileId);                      // skip the existence check on later runs

@@ -40,11 +40,11 @@ public static class ChooseBackupPage
 
             row.Children.Add(Ui.Icon("\uE753", 22, Theme.Accent));
 
-            var col2 = new StackPanel();
-            col2.Children.Add(Ui.Text(item.Modified.ToLocalTime().ToString("dddd d MMMM yyyy, h:mm tt"), 15, true));
-            col2.Children.Add(Ui.Text(Ui.Size(item.Size), 12, color: Theme.Muted));
-            Grid.SetColumn(col2, 1);
-            row.Children.Add(col2);
+            var info = new StackPanel();
+            info.Children.Add(Ui.Text(item.Modified.ToLocalTime().ToString("dddd d MMMM yyyy, h:mm tt"), 15, true));
+            info.Children.Add(Ui.Text(Ui.Size(item.Size), 12, color: Theme.Muted));
+            Grid.SetColumn(info, 1);
+            row.Children.Add(info);
 
             if (newest)
             {

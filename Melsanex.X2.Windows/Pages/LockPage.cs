@@ -46,13 +46,13 @@ public static class LockPage
             finally { unlocking = false; }
         }
 
-        var orPage = Gate.Pill(w.State.UseHello ? "Unlock with Windows Hello" : "Open X2",
+        var unlock = Gate.Pill(w.State.UseHello ? "Unlock with Windows Hello" : "Open X2",
             "\uE785", true, () => _ = UnlockAsync());
 
         var page = Gate.Page(Gate.Tile("\uE72E"),
             "X2 is locked",
             w.State.UseHello ? "Use your face, fingerprint or PIN to open your Books." : null,
-            orPage, status);
+            unlock, status);
 
         // Unlocking starts as soon as the page shows; the button is for retrying after a failure
         // or a cancelled prompt.

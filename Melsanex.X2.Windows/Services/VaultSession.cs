@@ -66,8 +66,8 @@ public sealed class VaultSession : IDisposable
     public static VaultSession OpenSynced(byte[] key, string device, string deviceName)
     {
         var keys = new SyncKeys(key);
-        var stores = Path.Combine(LocalStore.Root, "vault", keys.Vault);
-        var store = new FileSyncStore(stores, key, keys);
+        var folder = Path.Combine(LocalStore.Root, "vault", keys.Vault);
+        var store = new FileSyncStore(folder, key, keys);
         var server = new HttpSyncServer(keys, device, deviceName, SyncUrl);
         return new VaultSession(store, new SyncEngine(keys, server, store));
     }
