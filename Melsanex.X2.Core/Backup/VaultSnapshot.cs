@@ -70,7 +70,7 @@ public sealed class VaultSnapshot : IDisposable
     /// The shareBack block, or null if the backup carries none. Read by the same code sync uses,
     /// so both paths read peers and keys the same way.
     /// </summary>
-    public Melsanex.X2.Core.Sync.SharePack.Info? Share { get; }
+    public SharePack.Info? Share { get; }
     /// <summary>Media file names the archive carries, validated safe.</summary>
     public IReadOnlyList<string> MediaNames { get; }
     /// <summary>Studio sketch file names the archive carries, validated safe.</summary>

@@ -29,7 +29,7 @@ public sealed class FileSyncStore : ISyncStore
         _seal = new SealedMedia(key);
         // The derived key is only needed to build the seal; clearing the local buffer keeps it
         // from lingering in memory after construction.
-        System.Security.Cryptography.CryptographicOperations.ZeroMemory(key);
+        CryptographicOperations.ZeroMemory(key);
         Directory.CreateDirectory(Path.Combine(_dir, "files"));
         Load();
     }
@@ -223,7 +223,7 @@ public sealed class FileSyncStore : ISyncStore
         var settings = new JsonObject();
         lock (_gate) foreach (var (key, d) in _items)
         {
-            var (kind, _) = (key[..key.IndexOf(':')], key[(key.IndexOf(':') + 1)..]);
+            var kind = key[..key.IndexOf(':')];
             switch (kind)
             {
                 case "book": books.Add(d.DeepClone()); break;
@@ -238,7 +238,7 @@ public sealed class FileSyncStore : ISyncStore
         }
         var envelope = new JsonObject
         {
-            ["format"] = "x2-backup", ["version"] = 1, ["app"] = "sync",
+            ["format"] = VaultSnapshot.Format, ["version"] = VaultSnapshot.SupportedVersion, ["app"] = "sync",
             ["createdAt"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
             ["books"] = books, ["notes"] = notes, ["ribbons"] = ribbons, ["noteRibbons"] = noteRibbons,
             ["settings"] = settings,

@@ -23,7 +23,7 @@ public sealed class LiveChannel : IAsyncDisposable
     public LiveChannel(SyncKeys keys, string device, string deviceName, string? baseUrl = null)
     {
         _keys = keys; _device = device; _deviceName = deviceName;
-        var baseUri = (baseUrl ?? "https://x2-sync.example").TrimEnd('/');
+        var baseUri = (baseUrl ?? HttpSyncServer.DefaultUrl).TrimEnd('/');
         // An https base becomes wss and http becomes ws; any other scheme is used unchanged.
         var ws = baseUri.StartsWith("https://") ? "wss://" + baseUri[8..]
             : baseUri.StartsWith("http://") ? "ws://" + baseUri[7..] : baseUri;

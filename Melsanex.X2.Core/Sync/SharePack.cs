@@ -36,7 +36,7 @@ public static class SharePack
             // in the catch and counts as "not a share".
             using var fs = File.OpenRead(file);
             using var zip = new ZipArchive(fs, ZipArchiveMode.Read);
-            var e = zip.GetEntry("x2-backup.json");
+            var e = zip.GetEntry(VaultSnapshot.JsonName);
             if (e == null) return false;
             using var s = e.Open();
             return JsonNode.Parse(s) is JsonObject o && Read(o) != null;
@@ -91,15 +91,15 @@ public static class SharePack
         }
 
         // The ribbons the chosen notes carry
-        var refed = new Dictionary<long, Backup.Ribbon>();
-        var nr = new JsonArray();
+        var ribbons = new Dictionary<long, Backup.Ribbon>();
+        var noteRibbons = new JsonArray();
         foreach (var n in notes)
             foreach (var r in index.RibbonsOf(n.Id))
             {
                 // Keyed by id, so a ribbon used by several notes is written once, while every
                 // note–ribbon pair still goes into the link list.
-                refed[r.Id] = r;
-                nr.Add(new JsonArray { n.Id, r.Id });
+                ribbons[r.Id] = r;
+                noteRibbons.Add(new JsonArray { n.Id, r.Id });
             }
 
         // The media file names the chosen books and notes refer to: only that media goes in
@@ -118,19 +118,19 @@ public static class SharePack
 
         var root = new JsonObject
         {
-            ["format"] = "x2-backup",
-            ["version"] = 1,
+            ["format"] = VaultSnapshot.Format,
+            ["version"] = VaultSnapshot.SupportedVersion,
             ["app"] = "x2-share",
             ["createdAt"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
             ["share"] = kind == "all" ? null : new JsonObject { ["kind"] = kind, ["name"] = shareName },
-            ["books"] = new JsonArray(books.Select(b => (JsonNode)BookJson(b, kind == "all")).ToArray()),
-            ["notes"] = new JsonArray(notes.Select(n => (JsonNode)NoteJson(n)).ToArray()),
-            ["ribbons"] = new JsonArray(refed.Values.Select(r => (JsonNode)new JsonObject
+            ["books"] = new JsonArray(books.Select(b => BookJson(b, kind == "all")).ToArray()),
+            ["notes"] = new JsonArray(notes.Select(n => NoteJson(n)).ToArray()),
+            ["ribbons"] = new JsonArray(ribbons.Values.Select(r => new JsonObject
             {
                 ["id"] = r.Id, ["name"] = r.Name, ["color"] = r.Color,
                 ["sortOrder"] = r.SortOrder, ["createdAt"] = r.CreatedAt,
             }).ToArray()),
-            ["noteRibbons"] = nr,
+            ["noteRibbons"] = noteRibbons,
             ["settings"] = new JsonObject(),  // no settings go in, so the receiver's settings are left alone
         };
 
@@ -139,7 +139,7 @@ public static class SharePack
         // the closing brace.
         using (var zip = new ZipArchive(output, ZipArchiveMode.Create, leaveOpen: true))
         {
-            using (var meta = zip.CreateEntry("x2-backup.json").Open())
+            using (var meta = zip.CreateEntry(VaultSnapshot.JsonName).Open())
                 meta.Write(System.Text.Encoding.UTF8.GetBytes(root.ToJsonString()));
             foreach (var name in fileNames)
             {

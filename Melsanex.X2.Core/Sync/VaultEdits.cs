@@ -90,7 +90,7 @@ public sealed class VaultEdits
                 && L(b, "id") is { } homeId)
                 return homeId;
         // None yet, or the one you had is in the trash: a visible, unlocked place of its own.
-        return CreateBook("Home notes", HomeIcon, unchecked((int)0xFF8E63FF));
+        return CreateBook("Home notes", HomeIcon, BookColors[0]);
     }
 
     /// <summary>A title of your own, placed in the home notebook with the next swatch in turn.</summary>

@@ -98,7 +98,7 @@ public static class VaultImport
 
             // The backup's home books merge into this vault's home book
             var homes = books
-                .Where(b => !b.ParentId.HasValue && b.Icon == "x2-home" && !b.Hidden)
+                .Where(b => !b.ParentId.HasValue && b.Icon == VaultEdits.HomeIcon && !b.Hidden)
                 .Select(b => b.Id)
                 .ToHashSet();
             // Every backup home book maps to the one local home book, so their children land there
