@@ -26,7 +26,7 @@ public sealed class MainWindow : Window
 {
     private readonly Grid _root;
     private readonly Grid _appLayer;
-    private Pages.AppPage? _app;
+    private AppPage? _app;
     private readonly ContentControl _host;
     private readonly Border _toast;
     private readonly TextBlock _toastText;
@@ -109,7 +109,7 @@ public sealed class MainWindow : Window
         try
         {
             var tb = AppWindow.TitleBar;
-            var c = (Theme.Look switch { "dark" => Theme.FromArgb(0xFF15171C), "paper" => Theme.FromArgb(0xFFEFE8DA), "dusk" => Theme.FromArgb(0xFF191715), "black" => Theme.FromArgb(0xFF000000), _ => Theme.FromArgb(0xFFEEE7FD) });
+            var c = Theme.Look switch { "dark" => Theme.FromArgb(0xFF15171C), "paper" => Theme.FromArgb(0xFFEFE8DA), "dusk" => Theme.FromArgb(0xFF191715), "black" => Theme.FromArgb(0xFF000000), _ => Theme.FromArgb(0xFFEEE7FD) };
             tb.BackgroundColor = c; tb.InactiveBackgroundColor = c; tb.ForegroundColor = Theme.Ink; tb.InactiveForegroundColor = Theme.Muted;
             tb.ButtonBackgroundColor = c; tb.ButtonInactiveBackgroundColor = c; tb.ButtonForegroundColor = Theme.Ink; tb.ButtonInactiveForegroundColor = Theme.Muted;
             tb.ButtonHoverBackgroundColor = Theme.Raised; tb.ButtonHoverForegroundColor = Theme.Ink;
@@ -492,7 +492,7 @@ public sealed class MainWindow : Window
     {
         if (key is null) return false;
         // A non-owner only tries sync when this PC already holds that vault's folder.
-        if (!IsOwner && !Directory.Exists(System.IO.Path.Combine(LocalStore.Root, "vault", new Melsanex.X2.Core.Sync.SyncKeys(key).Vault))) return false;
+        if (!IsOwner && !Directory.Exists(Path.Combine(LocalStore.Root, "vault", new SyncKeys(key).Vault))) return false;
         VaultSession? session;
         try { session = VaultSession.OpenSynced(key, DeviceId(), Environment.MachineName); }
         catch (Exception e) { Log.Error("Opening the synced copy", e); return false; }
@@ -525,7 +525,7 @@ public sealed class MainWindow : Window
     private void StartLive(byte[] key)
     {
         StopLive();
-        _live = new LiveChannel(new Melsanex.X2.Core.Sync.SyncKeys(key), DeviceId(), Environment.MachineName, VaultSession.SyncUrl);
+        _live = new LiveChannel(new SyncKeys(key), DeviceId(), Environment.MachineName, VaultSession.SyncUrl);
         _live.Changed += seq => DispatcherQueue.TryEnqueue(() => { _ = SyncQuietlyAsync(); });
         _live.Connection += on =>
         {
@@ -569,12 +569,10 @@ public sealed class MainWindow : Window
             do
             {
                 _syncAgain = false;
-                {
-                    var s = await v.SyncNowAsync();
-                    // Pulled changes redraw the page only when Busy is clear; Synced still fires
-                    // so listeners can catch up themselves.
-                    if (s is not null && s.Pulled > 0 && v == Vault) { if (!Busy) Refresh(); Synced?.Invoke(); }
-                }
+                var s = await v.SyncNowAsync();
+                // Pulled changes redraw the page only when Busy is clear; Synced still fires
+                // so listeners can catch up themselves.
+                if (s is not null && s.Pulled > 0 && v == Vault) { if (!Busy) Refresh(); Synced?.Invoke(); }
             }
             while (_syncAgain && v == Vault);
         }
@@ -689,7 +687,7 @@ public sealed class MainWindow : Window
         }
     }
 
-    private void OnPointer(object sender, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs e)
+    private void OnPointer(object sender, PointerRoutedEventArgs e)
     {
         if (e.GetCurrentPoint(_root).Properties.IsXButton1Pressed) { e.Handled = true; Back(); }
     }

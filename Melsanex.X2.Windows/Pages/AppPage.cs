@@ -170,7 +170,7 @@ public sealed partial class AppPage
     /// <summary>
     /// Reloads the page after a short wait, at most three times; after that it asks you to reopen X2.
     /// </summary>
-    private async Task DispatcherQueueReload()
+    private async Task ReloadSoonAsync()
     {
         // The count never resets in this class, so after three reloads in this page's lifetime it
         // stops reloading and asks for a restart.
@@ -346,7 +346,7 @@ public sealed partial class AppPage
 
     private static string S(JsonObject m, string k) => m[k] is JsonValue v && v.TryGetValue(out string? s) ? s : "";
 
-    private static long? L(JsonObject m, string k) => Melsanex.X2.Core.Sync.SyncRecord.Number(m[k]);
+    private static long? L(JsonObject m, string k) => SyncRecord.Number(m[k]);
 
     private async void OnMessage(CoreWebView2 sender, CoreWebView2WebMessageReceivedEventArgs e)
     {
@@ -518,7 +518,7 @@ public sealed partial class AppPage
             // differing only in case.
             var taken = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             // a name already in the zip gets " (2)", " (3)" and so on before its extension
-            string unique(string p)
+            string Unique(string p)
             {
                 if (taken.Add(p)) return p;
                 // The extension starts at the last dot only when that dot lies after the last
@@ -547,7 +547,7 @@ public sealed partial class AppPage
                     var title = SafeFileName(NoteHtml.HideSecrets(note.Title)) is { Length: > 0 } t ? t : "Untitled";
                     string full = (note.Title.Trim().Length > 0 ? NoteHtml.HideSecrets(note.Title) : "Untitled") + "\n\n"
                                 + NoteHtml.HideSecrets(NoteWriter.Plain(note.Content)) + "\n";
-                    await using (var w = new StreamWriter(zip.CreateEntry(unique(folder + "/" + title + ".txt")).Open()))
+                    await using (var w = new StreamWriter(zip.CreateEntry(Unique(folder + "/" + title + ".txt")).Open()))
                         await w.WriteAsync(full);
                     n++;
                     var names = NoteHtml.Parse(note.Content).SelectMany(p => new[] { p.Image, p.File?.Name })
@@ -563,7 +563,7 @@ public sealed partial class AppPage
                         var fm = Regex.Match(note.Content,
                             "src=\"" + Regex.Escape(name) + "\"[^>]*data-name=\"([^\"]+)\"");
                         var pic = fm.Success ? SafeFileName(NoteHtml.Decode(fm.Groups[1].Value)) : name;
-                        await using var pw = zip.CreateEntry(unique(folder + "/" + pic),
+                        await using var pw = zip.CreateEntry(Unique(folder + "/" + pic),
                             CompressionLevel.NoCompression).Open();
                         await pw.WriteAsync(data);
                     }
@@ -721,7 +721,7 @@ public sealed partial class AppPage
         {
             // Scripts stop being sent until the reloaded page reports ready again.
             _ready = false;
-            _ = DispatcherQueueReload();
+            _ = ReloadSoonAsync();
             return;
         }
         if (e.ProcessFailedKind == CoreWebView2ProcessFailedKind.BrowserProcessExited)
