@@ -92,7 +92,7 @@ public static class NoteWriter
             BlockType.Small => $"<p class=\"small\"{a}>", BlockType.Quote => $"<blockquote{a}>",
             BlockType.Check => $"<p class=\"check\"{a}>", BlockType.Checked => $"<p class=\"check done\"{a}>",
             BlockType.Bullet or BlockType.Number => $"<li{a}>",
-            BlockType.Callout => $"<p class=\"callout\"{CalloutAttrs(look ?? new("💡", CalloutColors.Default, false))}{a}>", _ => $"<p{a}>" };
+            BlockType.Callout => $"<p class=\"callout\"{CalloutAttrs(look ?? new())}{a}>", _ => $"<p{a}>" };
     }
 
     public static string CloseTag(BlockType type) => type switch { BlockType.Title => "</h1>", BlockType.H1 => "</h2>", BlockType.H2 => "</h3>",
